@@ -241,7 +241,7 @@ namespace GravadorDeAudio.Audio
             if (started) return;
             if (!catalog.Supported) throw new NotSupportedException("Este Windows não oferece captura isolada por aplicativo.");
             if (slots.Count == 0) throw new InvalidOperationException("Marque pelo menos um aplicativo antes de gravar.");
-            if (fallback != ApplicationAudioFallback.Pause && fallback != ApplicationAudioFallback.CaptureSystemAudio)
+            if (fallback != ApplicationAudioFallback.WaitForApplication && fallback != ApplicationAudioFallback.CaptureSystemAudio)
                 throw new ArgumentException("Confira o comportamento quando os aplicativos fecharem.");
             started = true;
             // Polling once before the clock starts opens the first captures synchronously, so an

@@ -8,16 +8,16 @@ namespace GravadorDeAudio.Audio {
     internal static readonly NativeWasapi.PROPERTYKEY FriendlyNameKey = new NativeWasapi.PROPERTYKEY {
       formatId = new Guid("A45C254E-DF1C-4EFD-8020-67D146A850E0"), propertyId = 14
     };
-    private static void Check(int result) { if (result < 0) Marshal.ThrowExceptionForHR(result); }
+    internal static void Check(int result) { if (result < 0) Marshal.ThrowExceptionForHR(result); }
     /// <summary>
     /// Once the runtime wrapper holds its own reference, the raw pointer's reference is released,
     /// so callers free only the wrapper.
     /// </summary>
-    private static object FromPointer(IntPtr pointer) { try { return Marshal.GetObjectForIUnknown(pointer); } finally { Marshal.Release(pointer); } }
-    private static void Release(object value) { if (value != null && Marshal.IsComObject(value)) Marshal.ReleaseComObject(value); }
+    internal static object FromPointer(IntPtr pointer) { try { return Marshal.GetObjectForIUnknown(pointer); } finally { Marshal.Release(pointer); } }
+    internal static void Release(object value) { if (value != null && Marshal.IsComObject(value)) Marshal.ReleaseComObject(value); }
     // If a host process already owns the apartment with a different concurrency
     // model, reuse it instead of changing unrelated process state.
-    private static NativeWasapi.IMMDeviceEnumerator Open(out bool initialized) {
+    internal static NativeWasapi.IMMDeviceEnumerator Open(out bool initialized) {
       // Any success code, including the one for an already initialized thread, needs one matching
       // CoUninitialize. The changed-mode failure is tolerated, and leaves initialized false.
       int hr = NativeWasapi.CoInitializeEx(IntPtr.Zero, 2u);

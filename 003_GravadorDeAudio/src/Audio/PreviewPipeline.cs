@@ -2,7 +2,7 @@ using System;
 
 namespace GravadorDeAudio.Audio
 {
-    internal sealed class PreviewMicrophoneInput : IPreviewInput
+    internal sealed class PreviewMicrophoneInput : IPreviewInput, IAudioCapture
     {
         public event Action<byte[], int> DataAvailable;
         public event Action<Exception> Failed;
