@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -7,24 +8,220 @@ using GravadorDeAudio.Config;
 using GravadorDeAudio.UI;
 using Xunit;
 
-public class MainWindowTests {
+public class MainWindowTests : IDisposable {
+  readonly MessageBoxes boxes = new MessageBoxes();
+  readonly AudioEngine engine = new AudioEngine();
+  FormMain form;
+
   static AppConfig Config() {
     return new AppConfig { SpeechActivationAsked = true, LastOutputDirectory = Path.Combine(Ui.Home, "gravacoes") };
+  }
+
+  static RecordingSchedule Waiting(AppConfig config, bool keepAwake) {
+    DateTime start = DateTime.Now.AddHours(1);
+    var plan = RecordingSchedule.FromLocal(start, start.AddHours(1), keepAwake);
+    plan.Title = "Aula de quinta";
+    plan.Options = RecordingProfile.FromConfig(config);
+    return plan;
+  }
+
+  FormMain Open(AppConfig config) {
+    form = new FormMain(config, engine, true);
+    form.Show();
+    Ui.Activate(form);
+    return form;
+  }
+
+  public void Dispose() {
+    boxes.Answer = DialogResult.Yes;
+    if (form != null && !form.IsDisposed) form.Close();
+    boxes.Dispose();
   }
 
   [Fact]
   public void OpensAndClosingSavesTheConfig() {
     string file = Path.Combine(Ui.Home, "GravadorDeAudio", "config.xml");
     File.Delete(file);
-    using (var boxes = new MessageBoxes()) {
-      var form = new FormMain(Config(), new AudioEngine(), true);
-      form.Show();
-      Ui.Activate(form);
-      Ui.Find<TextBox>(form, "txtNomeArquivo").Text = "entrevista";
-      form.Close();
-      Assert.True(form.IsDisposed);
-      Assert.Empty(boxes.Shown);
-    }
+    Open(Config());
+    Ui.Find<TextBox>(form, "txtNomeArquivo").Text = "entrevista";
+    form.Close();
+    Assert.True(form.IsDisposed);
+    Assert.Equal(new string[0], boxes.Shown);
     Assert.Equal("entrevista", AppConfig.Load().OutputFileName);
+  }
+
+  [Fact]
+  public void SettingsApplySavesEveryTab() {
+    Open(Config());
+    using (Ui.OnDialog<FormSettings>(settings => {
+      Ui.Find<ComboBox>(settings, "format").SelectedIndex = 1;
+      Ui.Find<ComboBox>(settings, "sampleRate").SelectedItem = 48000;
+      Ui.Find<ComboBox>(settings, "channels").SelectedIndex = 0;
+      Ui.Find<ComboBox>(settings, "bitrate").SelectedItem = 128;
+      Ui.Find<NumericUpDown>(settings, "rate").Value = 3;
+      Ui.Find<CheckBox>(settings, "echoWords").Checked = true;
+      Ui.Find<CheckBox>(settings, "guidedEnabled").Checked = false;
+      Ui.Find<NumericUpDown>(settings, "helpDelay").Value = 900;
+      var key = Ui.Find<ComboBox>(settings, "keyEffects");
+      key.SelectedIndex = key.FindStringExact("F9");
+      Ui.Find<NumericUpDown>(settings, "applicationListRefreshSeconds").Value = 30;
+      Ui.Find<Button>(settings, "applySettings").PerformClick();
+      settings.Close();
+    }))
+      Ui.Find<Button>(form, "btnConfiguracoes").PerformClick();
+    var saved = AppConfig.Load();
+    Assert.Equal(new string[0], boxes.Shown);
+    Assert.Equal(new[] { 1, 48000, 1, 128 }, new[] { saved.FormatType, saved.SampleRate, saved.Channels, saved.Mp3BitrateKbps });
+    Assert.Equal(3, saved.SpeechRate);
+    Assert.True(saved.SpeechEchoWords);
+    Assert.False(saved.GuidedHelpEnabled);
+    Assert.Equal(900, saved.GuidedHelpDelayMilliseconds);
+    Assert.Equal("Control+F9", saved.GetShortcut("Effects").Describe());
+    Assert.Equal(30, saved.ApplicationListRefreshSeconds);
+  }
+
+  [Fact]
+  public void ShortcutChangedInTheEditorIsMatchedByTheMainWindow() {
+    Open(Config());
+    using (Ui.OnDialog<FormSettings>(settings => {
+      var key = Ui.Find<ComboBox>(settings, "keyStatus");
+      key.SelectedIndex = key.FindStringExact("J");
+      Ui.Find<Button>(settings, "saveSettings").PerformClick();
+    }))
+      Ui.Find<Button>(form, "btnConfiguracoes").PerformClick();
+    Ui.Activate(form);
+    SendKeys.SendWait("^i");
+    Ui.Wait(200);
+    Assert.Equal(new string[0], boxes.Shown);
+    SendKeys.SendWait("^j");
+    Assert.True(Ui.Pump(() => boxes.Shown.Count > 0));
+    Assert.StartsWith("Estado do gravador: Status: Pronto para gravar", boxes.Shown.Single());
+  }
+
+  [Fact]
+  public void AboutShowsTheVersionAndEscapeClosesIt() {
+    Open(Config());
+    string text = null;
+    using (Ui.OnDialog<FormAbout>(about => {
+      text = Ui.Find<Label>(about, "aboutText").Text;
+      // The route Escape takes in WinForms; SendKeys under Mono cannot send it.
+      typeof(Form).GetMethod("ProcessDialogKey", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(about, new object[] { Keys.Escape });
+    }))
+      Ui.Find<Button>(form, "btnSobre").PerformClick();
+    Assert.Contains("Versão 1.5.0", text);
+    Assert.Contains("Marina Teixeira Lopes", text);
+  }
+
+  [Fact]
+  public void EffectsChangeTheEngineRestoreResetsAndClosingSaves() {
+    Open(Config());
+    var seen = new List<float>();
+    using (Ui.OnDialog<FormEfeitos>(effects => {
+      var preset = EffectPresets.Equalizer[2];
+      Ui.Find<ComboBox>(effects, "cbEqPreset").SelectedIndex = 3;
+      seen.AddRange(new[] { engine.Effects.LowGainDb - preset.Low, engine.Effects.MidGainDb - preset.Mid, engine.Effects.HighGainDb - preset.High });
+      Ui.Field<TrackBar>(effects, "tbReverbMix").Value = 40;
+      seen.Add(engine.Effects.ReverbMix);
+      Ui.Find<Button>(effects, "btnRestaurarPadroes").PerformClick();
+      seen.Add(engine.Effects.ReverbMix - AudioEffectParameters.Defaults.ReverbMix);
+      Ui.Field<TrackBar>(effects, "tbAgudo").Value = -5;
+      Ui.Find<Button>(effects, "btnFechar").PerformClick();
+    }))
+      Ui.Find<Button>(form, "btnEfeitos").PerformClick();
+    Assert.Equal(new[] { 0f, 0f, 0f, 0.4f, 0f }, seen);
+    Assert.Equal(-5f, AppConfig.Load().HighGainDb);
+  }
+
+  [Fact]
+  public void TrayHidesAndShowsTheWindowAndExitAsksFirst() {
+    var config = Config();
+    config.Schedules.Add(Waiting(config, false));
+    Open(config);
+    var tray = Ui.Field<TrayManager>(form, "trayManager");
+    var items = Ui.Field<ContextMenuStrip>(tray, "menu").Items;
+    tray.MinimizeToTray(true);
+    Assert.False(form.Visible);
+    Assert.True(tray.ToggleFromHotkey());
+    Assert.True(form.Visible);
+    Assert.False(tray.ToggleFromHotkey());
+    items[0].PerformClick();
+    Assert.True(form.Visible);
+    var exit = items[items.Count - 1];
+    boxes.Answer = DialogResult.No;
+    exit.PerformClick();
+    Assert.False(form.IsDisposed);
+    Assert.StartsWith("Gravação agendada: Há agendas ativas.", boxes.Shown.Single());
+    boxes.Answer = DialogResult.Yes;
+    exit.PerformClick();
+    Assert.True(form.IsDisposed);
+  }
+
+  [Fact]
+  public void HotkeyHeldElsewhereIsReportedWithGlobalHotkeysMessage() {
+    using (var other = new Form())
+    using (var taken = new GlobalHotkey(other, KeyboardShortcuts.Get(null, "Restore"))) {
+      Assert.True(taken.IsRegistered);
+      Open(Config());
+      Assert.True(Ui.Pump(() => boxes.Shown.Count > 0));
+      Assert.StartsWith("Atalho global: Não foi possível registrar Alt+Windows+H.", boxes.Shown.Single());
+      Assert.Contains("(1409).", boxes.Shown.Single());
+    }
+  }
+
+  [Fact]
+  public void ScheduleSavedIsListedKeptAndHoldsThePowerRequestWhileWaiting() {
+    string power = Path.Combine(Ui.Home, "power-requests");
+    Environment.SetEnvironmentVariable("KERNEL32_POWER_REQUESTS_FILE", power);
+    Open(Config());
+    string listed = null;
+    using (Ui.OnDialog<FormSchedule>(edit => {
+      Ui.Find<TextBox>(edit, "scheduleTitle").Text = "Aula de quinta";
+      Ui.Find<Button>(edit, "confirmSchedule").PerformClick();
+    }))
+    using (Ui.OnDialog<FormScheduleList>(list => {
+      Ui.Find<Button>(list, "newSchedule").PerformClick();
+      listed = Ui.Find<ListView>(list, "scheduleList").Items.Cast<ListViewItem>().Single().Text;
+      list.Close();
+    }))
+      Ui.Find<Button>(form, "btnAgendar").PerformClick();
+    Assert.Equal("Aula de quinta", listed);
+    Assert.Equal("Aula de quinta", AppConfig.Load().Schedules.Single().Title);
+    Assert.Equal("SYSTEM\tGravador de Áudio: gravação agendada\n", File.ReadAllText(power));
+    boxes.Answer = DialogResult.Yes;
+    form.Close();
+    Assert.Equal("", File.ReadAllText(power));
+  }
+
+  [Fact]
+  public void ScheduleBookStartsAndStopsAtItsTimes() {
+    var book = new RecordingScheduleBook(new List<RecordingSchedule>(), plans => null, TimeZoneInfo.Utc);
+    var start = new DateTime(2030, 1, 7, 10, 0, 0, DateTimeKind.Utc);
+    var plan = new RecordingSchedule { StartUtc = start, EndUtc = start.AddHours(1), Options = new RecordingProfile() };
+    Assert.Null(book.Put(plan, start.AddMinutes(-30)));
+    Assert.Equal(ScheduleCommand.None, book.Poll(start.AddSeconds(-1), false).Command);
+    Assert.Equal(ScheduleCommand.Start, book.Poll(start, false).Command);
+    book.ConfirmStarted();
+    Assert.Equal(ScheduleCommand.None, book.Poll(start.AddMinutes(59), true).Command);
+    Assert.Equal(ScheduleCommand.Stop, book.Poll(start.AddHours(1), true).Command);
+    Assert.Null(book.Finish(start.AddHours(1), "Ocorrência concluída."));
+    Assert.Equal(ScheduleState.None, book.State);
+  }
+
+  [Fact]
+  public void OlderSingleScheduleIsMigratedOnce() {
+    var config = Config();
+    var old = Waiting(config, false);
+    old.Options = null;
+    old.UseCompressor = true;
+    config.ScheduledRecording = old;
+    Open(config);
+    boxes.Answer = DialogResult.Yes;
+    form.Close();
+    var saved = AppConfig.Load();
+    Assert.Null(saved.ScheduledRecording);
+    Assert.True(saved.Schedules.Single().Options.UseCompressor);
+    Open(saved);
+    form.Close();
+    Assert.Equal("Aula de quinta", AppConfig.Load().Schedules.Single().Title);
   }
 }

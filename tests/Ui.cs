@@ -19,6 +19,8 @@ static class Ui {
   static Ui() {
     Directory.CreateDirectory(Home);
     Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home);
+    // Stand-ins that keep machine-wide state (hotkey owners) keep it here too.
+    Environment.SetEnvironmentVariable("TMPDIR", Home);
   }
 
   /// <summary>Pumps the message loop until the condition holds; false on timeout.</summary>
@@ -53,6 +55,25 @@ static class Ui {
   /// <summary>The named control anywhere under the root.</summary>
   public static T Find<T>(Control root, string name) where T : Control {
     return (T)root.Controls.Find(name, true).Single();
+  }
+
+  /// <summary>A private field, for controls the designer code left without a name.</summary>
+  public static T Field<T>(object owner, string name) {
+    return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+  }
+
+  /// <summary>
+  /// Runs the action on each form of type T once it is shown, from inside its modal loop; the
+  /// action is expected to close it.
+  /// </summary>
+  public static IDisposable OnDialog<T>(Action<T> act) where T : Form {
+    var done = new HashSet<Form>();
+    var timer = new System.Windows.Forms.Timer { Interval = 50 };
+    timer.Tick += delegate {
+      foreach (T form in Application.OpenForms.OfType<T>().Where(form => form.Visible && done.Add(form)).ToArray()) act(form);
+    };
+    timer.Start();
+    return timer;
   }
 }
 
