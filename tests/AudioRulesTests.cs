@@ -59,11 +59,21 @@ public class AudioRulesTests {
     Assert.Empty(AudioSourceSelection.CopyTargets(null, null));
   }
 
+  static int?[] Resolve(Catalog catalog, params ApplicationCaptureTarget[] saved) {
+    return ApplicationTargetResolver.ResolveAll(saved.ToList(), catalog).Select(target => target == null ? (int?)null : target.ProcessId).ToArray();
+  }
+
   [Fact]
-  public void ResolvedTargetsKeepTheSavedOrderWithNullForTheClosed() {
+  public void ResolvedTargetsKeepTheSavedOrderAndFindAReopenedProgramOnlyWhenUnambiguous() {
     var catalog = new Catalog { Running = { App(50, 3, "/usr/bin/b"), App(40, 7, "/usr/bin/a") } };
-    var found = ApplicationTargetResolver.ResolveAll(new List<ApplicationCaptureTarget> { App(40, 7, "/usr/bin/a"), App(60, 1, "/usr/bin/c"), App(0, 0, "/usr/bin/b") }, catalog);
-    Assert.Equal(new int?[] { 40, null, 50 }, found.Select(target => target == null ? (int?)null : target.ProcessId).ToArray());
+    Assert.Equal(new int?[] { 40, null, 50 }, Resolve(catalog, App(40, 7, "/usr/bin/a"), App(60, 1, "/usr/bin/c"), App(0, 0, "/usr/bin/b")));
+    // The closed /usr/bin/c (60) was opened again as 61.
+    catalog.Running.Add(App(61, 9, "/usr/bin/c"));
+    Assert.Equal(new int?[] { 40, 61 }, Resolve(catalog, App(40, 7, "/usr/bin/a"), App(60, 1, "/usr/bin/c")));
+    // Two closed instances of the same program, or two new ones, are not guessed between.
+    Assert.Equal(new int?[] { null, null }, Resolve(catalog, App(60, 1, "/usr/bin/c"), App(62, 2, "/usr/bin/c")));
+    catalog.Running.Add(App(63, 9, "/usr/bin/c"));
+    Assert.Equal(new int?[] { null }, Resolve(catalog, App(60, 1, "/usr/bin/c")));
   }
 
   [Fact]

@@ -113,13 +113,27 @@ namespace GravadorDeAudio.Audio
 
     internal static class ApplicationTargetResolver
     {
-        /// <summary>The running instance of each saved target, in the same order, or null where none runs.</summary>
+        /// <summary>
+        /// The running instance of each saved target, in the same order, or null where none runs.
+        /// A program that closed and was opened again is found by its executable path, as the
+        /// picker adopts it: only when one new instance and one waiting target share that path.
+        /// </summary>
         public static List<ApplicationCaptureTarget> ResolveAll(List<ApplicationCaptureTarget> saved, IApplicationAudioCatalog catalog)
         {
             var running = catalog.GetApplications();
             var result = new List<ApplicationCaptureTarget>();
             foreach (var target in saved)
                 result.Add(target == null ? null : running.Find(application => AudioSourceSelection.Same(target, application)));
+            for (int i = 0; i < saved.Count; i++)
+            {
+                if (result[i] != null || saved[i] == null || string.IsNullOrEmpty(saved[i].ExecutablePath)) continue;
+                Func<ApplicationCaptureTarget, bool> samePath = target => target != null
+                    && string.Equals(target.ExecutablePath, saved[i].ExecutablePath, StringComparison.OrdinalIgnoreCase);
+                var candidates = running.FindAll(application => samePath(application) && !result.Contains(application));
+                int waiting = 0;
+                for (int j = 0; j < saved.Count; j++) if (result[j] == null && samePath(saved[j])) waiting++;
+                if (candidates.Count == 1 && waiting == 1) result[i] = candidates[0];
+            }
             return result;
         }
     }
