@@ -82,9 +82,15 @@ public class CoreAudioJobsTests : IDisposable {
     return Wav(name, 2, t => 0.3 * Math.Sin(2 * Math.PI * hertz * t), 44100, 2);
   }
 
-  /// <summary>A program running on this machine, as a user would have one open.</summary>
+  /// <summary>
+  /// A program running on this machine, as a user would have one open. It runs from a copy of
+  /// its own, since another running instance of the same executable would take the place of a
+  /// closed one.
+  /// </summary>
   Process Program(string file, string arguments) {
-    var program = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+    string copy = Path.Combine(folder, file + "-" + Guid.NewGuid().ToString("N"));
+    File.Copy(Path.Combine("/bin", file), copy);
+    var program = Process.Start(new ProcessStartInfo(copy, arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
     programs.Add(program);
     return program;
   }
@@ -179,7 +185,7 @@ public class CoreAudioJobsTests : IDisposable {
     var other = Program("tail", "-f /dev/null");
     Plays("COREAUDIO_PROCESS_" + other.Id, Tone("other", 1700));
     Assert.True(Ui.Pump(() => Row(list, other) >= 0), "a program started later appears on refresh");
-    Assert.Contains("sleep 600", list.Items[Row(list, player)].ToString());
+    Assert.Contains(" 600 (", list.Items[Row(list, player)].ToString());
     list.SetItemChecked(Row(list, player), true);
     Assert.True(Ui.Find<RadioButton>(form, "waitForApplications").Checked);
 

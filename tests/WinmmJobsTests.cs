@@ -155,9 +155,7 @@ public class WinmmJobsTests : IDisposable {
       DateTime before = DateTime.Now;
       string dated = Path.GetFileName(Record(form, 300));
       // "gravação", the local date and time to the minute, the extension.
-      Assert.Matches(@"^gravação\d{4}-\d{2}-\d{2}-\d{2}-\d{2}\.wav$", dated);
-      Assert.Contains(dated.Substring(8, 4), new[] { before.ToString("yyyy"), DateTime.Now.ToString("yyyy") });
-      Assert.Contains(dated.Substring(dated.Length - 9, 5), new[] { before.ToString("HH-mm"), DateTime.Now.ToString("HH-mm") });
+      Assert.Contains(dated, new[] { before, DateTime.Now }.Select(time => "gravação" + time.ToString("yyyy-MM-dd-HH-mm", System.Globalization.CultureInfo.InvariantCulture) + ".wav"));
       Assert.Empty(boxes.Shown);
 
       Ui.Find<TextBox>(form, "txtNomeArquivo").Text = Path.Combine("outra", "aula");

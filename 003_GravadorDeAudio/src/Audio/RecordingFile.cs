@@ -33,7 +33,7 @@ namespace GravadorDeAudio.Audio
             string typed = Unquote(requestedPath);
             // Without a typed name, the name is built from the given local time and the selected
             // format's extension.
-            if (typed.Length == 0) typed = "gravação" + localTime.ToString("yyyy-dd-MM-HH-mm", CultureInfo.InvariantCulture) + extension;
+            if (typed.Length == 0) typed = "gravação" + localTime.ToString("yyyy-MM-dd-HH-mm", CultureInfo.InvariantCulture) + extension;
             else
             {
                 // Only a bare file name is accepted; any path separator or other character Windows
