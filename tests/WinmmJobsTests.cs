@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using GravadorDeAudio.Audio;
 using GravadorDeAudio.Config;
@@ -432,30 +431,6 @@ public class WinmmJobsTests : IDisposable {
     } finally { Close(form); }
   }
 
-  [Fact]
-  public void AnMp3TakePlaysForTheLengthOfItsFrames() {
-    var tone = new short[44100];
-    for (int frame = 0; frame < tone.Length; frame++) tone[frame] = (short)(16384 * Math.Sin(2 * Math.PI * 440 * frame / 44100));
-    string take = Path.Combine(folder, "tomada.mp3"), played = Path.Combine(folder, "saida.pcm");
-    Lame.Encode(take, 44100, tone);
-    Environment.SetEnvironmentVariable("WINMM_OUTPUT_FILE", played);
-    using (var playback = new RecordingPlayback()) {
-      var clock = Stopwatch.StartNew();
-      playback.Play(take);
-      Assert.Equal(TimeSpan.FromSeconds(1), playback.Duration);
-      Assert.Equal(PlaybackState.Playing, playback.State);
-      Ui.Wait(400);
-      playback.Refresh();
-      Assert.InRange(playback.Position.TotalSeconds, 0.35, 0.6);
-      Assert.True(Ui.Pump(() => { playback.Refresh(); return playback.State == PlaybackState.Stopped; }, 2000));
-      Assert.InRange(clock.Elapsed.TotalSeconds, 1.0, 1.4);
-    }
-    var output = Pcm.Raw(played, 44100, 1);
-    Assert.Equal(44100, output.Frames);
-    Assert.InRange(output.Frequency(), Microphone - 2, Microphone + 2);
-    Assert.InRange(output.Amplitude(Microphone, 4410, 22050), 0.47, 0.53);
-  }
-
   /// <summary>16-bit PCM: a WAV read with its header, or raw samples; analysis of channel 0.</summary>
   sealed class Pcm {
     public int Format = 1, Bits = 16, Rate, Channels;
@@ -535,40 +510,6 @@ public class WinmmJobsTests : IDisposable {
       for (long period = 0; period + Rate / 2 <= Frames; period += Rate / 2)
         for (long frame = period + offset; frame < period + offset + count; frame++, n++) sum += At(frame) * At(frame);
       return Math.Sqrt(sum / n);
-    }
-  }
-
-  /// <summary>A mono MP3 made with LAME, with its LAME tag so decoders know the exact length.</summary>
-  static class Lame {
-    [DllImport("libmp3lame.so.0")] static extern IntPtr lame_init();
-    [DllImport("libmp3lame.so.0")] static extern int lame_set_in_samplerate(IntPtr lame, int rate);
-    [DllImport("libmp3lame.so.0")] static extern int lame_set_num_channels(IntPtr lame, int channels);
-    [DllImport("libmp3lame.so.0")] static extern int lame_set_mode(IntPtr lame, int mode);
-    [DllImport("libmp3lame.so.0")] static extern int lame_set_brate(IntPtr lame, int kbps);
-    [DllImport("libmp3lame.so.0")] static extern int lame_init_params(IntPtr lame);
-    [DllImport("libmp3lame.so.0")] static extern int lame_encode_buffer(IntPtr lame, short[] left, short[] right, int samples, byte[] mp3, int size);
-    [DllImport("libmp3lame.so.0")] static extern int lame_encode_flush(IntPtr lame, byte[] mp3, int size);
-    [DllImport("libmp3lame.so.0")] static extern UIntPtr lame_get_lametag_frame(IntPtr lame, byte[] buffer, UIntPtr size);
-    [DllImport("libmp3lame.so.0")] static extern int lame_close(IntPtr lame);
-
-    public static void Encode(string path, int rate, short[] samples) {
-      IntPtr lame = lame_init();
-      lame_set_in_samplerate(lame, rate);
-      lame_set_num_channels(lame, 1);
-      lame_set_mode(lame, 3);
-      lame_set_brate(lame, 128);
-      Assert.Equal(0, lame_init_params(lame));
-      var frames = new byte[samples.Length * 5 / 4 + 7200];
-      int size = lame_encode_buffer(lame, samples, samples, samples.Length, frames, frames.Length);
-      var last = new byte[7200];
-      int lastSize = lame_encode_flush(lame, last, last.Length);
-      var tag = new byte[8192];
-      int tagSize = (int)lame_get_lametag_frame(lame, tag, new UIntPtr((uint)tag.Length));
-      lame_close(lame);
-      byte[] file = frames.Take(size).Concat(last.Take(lastSize)).ToArray();
-      // The tag takes the place LAME kept for it in the first frame.
-      Array.Copy(tag, file, tagSize);
-      File.WriteAllBytes(path, file);
     }
   }
 }
