@@ -16,7 +16,7 @@ namespace GravadorDeAudio.Audio
         private IAudioRecordingWriter writer;
         private PcmMixer mixer;
         private MicrophoneEffectsProcessor microphoneEffects;
-        private readonly List<IDisposable> captures = new List<IDisposable>();
+        private readonly List<IAudioCapture> captures = new List<IAudioCapture>();
         private ApplicationAudioCapture applications;
         private int rate, alignment, failed;
         private long framesWritten;
@@ -84,17 +84,16 @@ namespace GravadorDeAudio.Audio
             failed = 0;
             framesWritten = 0;
             Duration = TimeSpan.Zero;
-            var opened = new List<KeyValuePair<IAudioCapture, bool>>();
             int index = 0;
             try
             {
                 if (AudioSourceSelection.UsesMicrophone(source))
                 {
                     microphoneEffects = new MicrophoneEffectsProcessor(rate, Channels, Effects.CaptureParameters());
-                    opened.Add(new KeyValuePair<IAudioCapture, bool>(Input(InputDevice(MicrophoneEndpointId, SelectedMicrophoneId), index++, true), true));
+                    Input(InputDevice(MicrophoneEndpointId, SelectedMicrophoneId), index++, true);
                 }
                 if (pc)
-                    opened.Add(new KeyValuePair<IAudioCapture, bool>(Capture(new WasapiLoopbackRecorder(SystemAudioDeviceId, rate, Channels), index++), false));
+                    Capture(new WasapiLoopbackRecorder(SystemAudioDeviceId, rate, Channels), index++);
                 if (AudioSourceSelection.UsesApplications(source))
                 {
                     string system = SystemAudioDeviceId;
@@ -103,17 +102,17 @@ namespace GravadorDeAudio.Audio
                         ApplicationFallback, new ApplicationAudioCatalog(),
                         target => new WasapiLoopbackRecorder(target.ProcessId, sampleRate, channels),
                         () => new WasapiLoopbackRecorder(system, sampleRate, channels));
-                    opened.Add(new KeyValuePair<IAudioCapture, bool>(Capture(applications, index++), false));
+                    Capture(applications, index++);
                 }
                 if (pc && LineInDeviceId >= 0)
-                    opened.Add(new KeyValuePair<IAudioCapture, bool>(Input(InputDevice(LineInEndpointId, LineInDeviceId), index++, false), true));
+                    Input(InputDevice(LineInEndpointId, LineInDeviceId), index++, false);
                 mixer = new PcmMixer(rate, Channels, index);
                 writer = FormatType == AudioFormatType.MP3
                     ? (IAudioRecordingWriter)new Mp3Writer(path, rate, Channels, Mp3BitrateKbps)
                     : new WaveFileWriter(path, rate, Channels);
                 OutputFilePath = writer.FilePath;
                 State = RecordingState.Recording;
-                foreach (var capture in opened) capture.Key.Start();
+                foreach (var capture in captures) capture.Start();
             }
             catch
             {
@@ -129,21 +128,19 @@ namespace GravadorDeAudio.Audio
         }
 
         /// <summary>A waveIn device as a capture; only the microphone goes through the effects.</summary>
-        private IAudioCapture Input(int device, int source, bool microphone)
+        private void Input(int device, int source, bool microphone)
         {
             var input = new PreviewMicrophoneInput(device, rate, Channels);
             captures.Add(input);
             input.DataAvailable += (bytes, count) => Receive(source, bytes, count, microphone);
             input.Failed += Fail;
-            return input;
         }
 
-        private IAudioCapture Capture(IAudioCapture capture, int source)
+        private void Capture(IAudioCapture capture, int source)
         {
             captures.Add(capture);
             capture.DataAvailable += (bytes, count) => Receive(source, bytes, count, false);
             capture.Failed += Fail;
-            return capture;
         }
 
         /// <summary>While paused, or after a failure, blocks are dropped.</summary>
