@@ -207,6 +207,27 @@ public class MainWindowTests : IDisposable {
     Assert.Equal(ScheduleState.None, book.State);
   }
 
+  /// <summary>One microphone listed under two waveIn numbers, with the same endpoint id.</summary>
+  sealed class TwinInputs : IAudioDeviceCatalog {
+    public IEnumerable<AudioDevice> GetInputs() {
+      return new[] { 0, 1 }.Select(id => new AudioDevice { ID = id, Name = "Microfone " + id, EndpointId = "{0.0.1.00000000}.{gemeo}" });
+    }
+    public List<PlaybackDevice> GetOutputs() { return new List<PlaybackDevice>(); }
+  }
+
+  [Fact]
+  public void SettingsAndTheMainWindowPickTheSameSavedInput() {
+    var config = Config();
+    config.MicrophoneId = 0;
+    config.MicrophoneEndpointId = "{0.0.1.00000000}.{gemeo}";
+    form = new FormMain(config, engine, false, new TwinInputs());
+    form.Show();
+    var settings = new AudioDeviceSettings(config, new TwinInputs(), false);
+    Assert.Equal(1, ((AudioDevice)Ui.Find<ComboBox>(form, "cbMicrofone").SelectedItem).ID);
+    Assert.Equal(1, ((AudioDevice)Ui.Find<ComboBox>(settings, "microphoneDevice").SelectedItem).ID);
+    settings.Dispose();
+  }
+
   [Fact]
   public void OlderSingleScheduleIsMigratedOnce() {
     var config = Config();

@@ -62,10 +62,13 @@ namespace GravadorDeAudio.UI
             return new ComboBox { Name = name, AccessibleName = accessible, DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill };
         }
 
-        /// <summary>The saved input is found by endpoint id when it has one, else by its id.</summary>
+        /// <summary>
+        /// The saved input is found by endpoint id when it has one, else by its id; if several
+        /// devices match, the last one wins, as in the main window.
+        /// </summary>
         private static void Fill(ComboBox box, List<AudioDevice> devices, int id, string endpointId, string name, string missing)
         {
-            AudioDevice selected = devices.Find(device => string.IsNullOrEmpty(endpointId)
+            AudioDevice selected = devices.FindLast(device => string.IsNullOrEmpty(endpointId)
                 ? device.ID == id
                 : string.Equals(device.EndpointId, endpointId, StringComparison.OrdinalIgnoreCase));
             if (selected == null)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Windows.Forms;
 using AjudaGuiada;
 using GravadorDeAudio.Config;
@@ -47,7 +48,8 @@ namespace GravadorDeAudio.UI
                 row.Shift = Modifier(action, title, "Shift", binding.Shift);
                 row.Windows = Modifier(action, title, "Windows", binding.Windows);
                 int index = table.RowCount++;
-                table.Controls.Add(new Label { Text = title + ":", AutoSize = true, Anchor = AnchorStyles.Left }, 0, index);
+                // Long titles wrap, so the key and all four boxes fit the settings page's width.
+                table.Controls.Add(new Label { Text = title + ":", AutoSize = true, MaximumSize = new Size(230, 0), Anchor = AnchorStyles.Left }, 0, index);
                 table.Controls.Add(row.Key, 1, index);
                 table.Controls.Add(row.Control, 2, index);
                 table.Controls.Add(row.Alt, 3, index);
