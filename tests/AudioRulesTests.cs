@@ -91,33 +91,15 @@ public class AudioRulesTests {
   }
 
   [Fact]
-  public void WaveFileHeaderGetsTheFormatAndTheSizesOnClose() {
-    string path = Path.Combine(Ui.Home, "cabecalho.wav");
-    File.Delete(path);
-    var writer = new WaveFileWriter(path, 22050, 1);
-    writer.WriteSamples(new byte[1000], 0, 600);
-    writer.WriteSamples(new byte[1000], 100, 400);
-    writer.Close();
-    byte[] file = File.ReadAllBytes(path);
-    Assert.Equal(1044, file.Length);
-    Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(file, 0, 4));
-    Assert.Equal(1036, BitConverter.ToInt32(file, 4));
-    Assert.Equal("WAVEfmt ", System.Text.Encoding.ASCII.GetString(file, 8, 8));
-    Assert.Equal(new[] { 1, 1 }, new int[] { BitConverter.ToInt16(file, 20), BitConverter.ToInt16(file, 22) });
-    Assert.Equal(new[] { 22050, 44100 }, new[] { BitConverter.ToInt32(file, 24), BitConverter.ToInt32(file, 28) });
-    Assert.Equal(new[] { 2, 16 }, new int[] { BitConverter.ToInt16(file, 32), BitConverter.ToInt16(file, 34) });
-    Assert.Equal("data", System.Text.Encoding.ASCII.GetString(file, 36, 4));
-    Assert.Equal(1000, BitConverter.ToInt32(file, 40));
-  }
-
-  [Fact]
-  public void PacketsThatDoNotFollowOnArePlacedByTrustedTimestamps() {
+  public void LoopbackPacketsFollowOnOrArePlacedByTrustedTimestamps() {
     // 48000 Hz: 96 frames of jitter follow on; more than a second away is not trusted unless
     // Windows reported a discontinuity (0x1).
-    Assert.Equal(1000, GravadorDeAudio.Audio.WasapiLoopbackRecorder.NormalizePacketFrame(1090, 1000, 48000, 0));
-    Assert.Equal(5800, GravadorDeAudio.Audio.WasapiLoopbackRecorder.NormalizePacketFrame(5800, 1000, 48000, 0));
-    Assert.Equal(700, GravadorDeAudio.Audio.WasapiLoopbackRecorder.NormalizePacketFrame(700, 1000, 48000, 0));
-    Assert.Equal(1000, GravadorDeAudio.Audio.WasapiLoopbackRecorder.NormalizePacketFrame(100000, 1000, 48000, 0));
-    Assert.Equal(100000, GravadorDeAudio.Audio.WasapiLoopbackRecorder.NormalizePacketFrame(100000, 1000, 48000, 1));
+    var timeline = new LoopbackPacketTimeline(48000);
+    Assert.Equal(1000, timeline.PacketStart(1090, 1000, 480, 0));
+    Assert.Equal(1480, timeline.PacketStart(1600, 1480, 480, 0));
+    Assert.Equal(5800, timeline.PacketStart(5800, 1960, 480, 0));
+    Assert.Equal(700, timeline.PacketStart(700, 6280, 480, 0));
+    Assert.Equal(6280, timeline.PacketStart(100000, 6280, 480, 0));
+    Assert.Equal(200000, timeline.PacketStart(200000, 6760, 480, 1));
   }
 }

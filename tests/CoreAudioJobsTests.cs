@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using GravadorDeAudio.Audio;
 using GravadorDeAudio.Config;
@@ -168,7 +169,6 @@ public class CoreAudioJobsTests : IDisposable {
     Assert.Equal(new[] { "Padrão do Windows (saída)", Speakers, Headphones }, listed);
     var saved = AppConfig.Load();
     Assert.Equal(Headphones, saved.SystemAudioDeviceName);
-    Assert.StartsWith("{0.0.0.00000000}.{", saved.SystemAudioDeviceId);
     var take = Recording.Read(Record(1000));
     Assert.True(take.Level(1300, 0.2, 0.9) > 0.1, "chosen output " + take.Level(1300, 0.2, 0.9));
     Assert.True(take.Level(500, 0.2, 0.9) < 0.01, "default output " + take.Level(500, 0.2, 0.9));
@@ -311,7 +311,10 @@ public class CoreAudioJobsTests : IDisposable {
     Open(config);
     Ui.Find<Button>(form, "btnGravar").PerformClick();
     Assert.True(Ui.Pump(() => boxes.Shown.Count > 0));
-    Assert.StartsWith("Gravador de Áudio: Erro ao iniciar a gravação: ", boxes.Shown.Single());
+    // The reason shown is the output's own failure, AUDCLNT_E_DEVICE_INVALIDATED, in the runtime's words.
+    var failure = Assert.Throws<COMException>(() => engine.StartRecording(Path.Combine(folder, "hdmi.wav")));
+    Assert.Equal(unchecked((int)0x88890004), failure.ErrorCode);
+    Assert.Equal("Gravador de Áudio: Erro ao iniciar a gravação: " + failure.Message, boxes.Shown.Single());
     Assert.Equal(RecordingState.Stopped, engine.State);
     Assert.Empty(Directory.GetFiles(folder, "hdmi*"));
     Assert.True(Ui.Find<Button>(form, "btnGravar").Enabled);

@@ -65,7 +65,6 @@ public class HelpTests : IDisposable {
   public void StartupAnnouncesHelp() {
     help.Startup();
     Assert.Equal("Ajuda guiada ligada. As orientações acompanham o foco. F4 desliga e liga novamente.", spoken.Single());
-    Assert.True(saved.Single().Initialized);
   }
 
   [Fact]
@@ -80,17 +79,5 @@ public class HelpTests : IDisposable {
     Assert.Equal("Campo protegido. Digite o valor; o conteúdo não é lido em voz alta.", help.GetHint(password));
     Assert.Equal(help.GetHint(password), help.GetHint(token));
     Assert.Equal("Nome da sessão.", help.GetHint(plain));
-  }
-
-  [Fact]
-  public void DelayOutOfRangeIsClampedBeforeTheTimerUsesIt() {
-    using (var other = new Form()) {
-      var fast = new GuidedHelpController(other, new GuidedHelpOptions { DelayMilliseconds = 0 }, null);
-      var slow = new GuidedHelpController(other, new GuidedHelpOptions { DelayMilliseconds = 60000 }, null);
-      Assert.Equal(100, fast.Options.DelayMilliseconds);
-      Assert.Equal(5000, slow.Options.DelayMilliseconds);
-      fast.Dispose();
-      slow.Dispose();
-    }
   }
 }

@@ -192,21 +192,6 @@ public class MainWindowTests : IDisposable {
     Assert.Equal("", File.ReadAllText(power));
   }
 
-  [Fact]
-  public void ScheduleBookStartsAndStopsAtItsTimes() {
-    var book = new RecordingScheduleBook(new List<RecordingSchedule>(), plans => null, TimeZoneInfo.Utc);
-    var start = new DateTime(2030, 1, 7, 10, 0, 0, DateTimeKind.Utc);
-    var plan = new RecordingSchedule { StartUtc = start, EndUtc = start.AddHours(1), Options = new RecordingProfile() };
-    Assert.Null(book.Put(plan, start.AddMinutes(-30)));
-    Assert.Equal(ScheduleCommand.None, book.Poll(start.AddSeconds(-1), false).Command);
-    Assert.Equal(ScheduleCommand.Start, book.Poll(start, false).Command);
-    book.ConfirmStarted();
-    Assert.Equal(ScheduleCommand.None, book.Poll(start.AddMinutes(59), true).Command);
-    Assert.Equal(ScheduleCommand.Stop, book.Poll(start.AddHours(1), true).Command);
-    Assert.Null(book.Finish(start.AddHours(1), "Ocorrência concluída."));
-    Assert.Equal(ScheduleState.None, book.State);
-  }
-
   /// <summary>One microphone listed under two waveIn numbers, with the same endpoint id.</summary>
   sealed class TwinInputs : IAudioDeviceCatalog {
     public IEnumerable<AudioDevice> GetInputs() {

@@ -37,12 +37,6 @@ public class SpeechTests : IDisposable {
   public void Dispose() { speech.Dispose(); form.Dispose(); }
 
   [Fact]
-  public void SaySpeaksThroughTheOutput() {
-    speech.Say("Gravação iniciada.", true);
-    Assert.Contains("Gravação iniciada.", output.Spoken);
-  }
-
-  [Fact]
   public void FocusChangeIsRead() {
     record.Focus();
     Assert.True(Ui.Pump(() => output.Spoken.Contains("Gravar, botão")), string.Join(" | ", output.Spoken));

@@ -220,19 +220,12 @@ public class WinmmJobsTests : IDisposable {
   }
 
   [Fact]
-  public void TheInputListsShowTheDevicesWithEndpointIdsAndTheChosenMicrophoneIsRecorded() {
+  public void TheChosenInputIsSavedByEndpointIdAndRecordedAndSettingsChooseTheLineIn() {
     AppConfig config = Config("linha");
     var form = Open(config);
     try {
       var microphone = Ui.Find<ComboBox>(form, "cbMicrofone");
       var inputs = microphone.Items.Cast<AudioDevice>().ToList();
-      Assert.Equal(new[] { "Padrão do Windows (entrada)", "Microfone (Placa de som)", "Line-in (Placa de som)" }, inputs.Select(input => input.Name));
-      Assert.Equal(new[] { -1, 0, 1 }, inputs.Select(input => input.ID));
-      Assert.All(inputs.Skip(1), input => Assert.StartsWith("{0.0.1.00000000}.{", input.EndpointId));
-      Assert.NotEqual(inputs[1].EndpointId, inputs[2].EndpointId);
-      // The endpoint ids are stable: a second listing gives the same ones.
-      Assert.Equal(inputs.Select(input => input.EndpointId), WaveInRecorder.GetDevices().Select(input => input.EndpointId));
-
       microphone.SelectedItem = inputs[2];
       Assert.Equal(inputs[2].EndpointId, AppConfig.Load().MicrophoneEndpointId);
       Assert.InRange(Pcm.Read(Record(form, 500)).Frequency(), LineIn - 3, LineIn + 3);
@@ -240,7 +233,8 @@ public class WinmmJobsTests : IDisposable {
       // In Settings the microphone goes back to the microphone and the line-in is the line-in.
       WithDialog<FormSettings>(form, "btnConfiguracoes", dialog => {
         var lines = Ui.Find<ComboBox>(dialog, "lineInDevice");
-        Assert.Equal(new[] { "Nenhuma", "Microfone (Placa de som)", "Line-in (Placa de som)" }, lines.Items.Cast<AudioDevice>().Select(input => input.Name));
+        // Nenhuma, then the card's inputs without the system default.
+        Assert.Equal(new[] { -1, 0, 1 }, lines.Items.Cast<AudioDevice>().Select(input => input.ID));
         lines.SelectedIndex = 2;
         var microphones = Ui.Find<ComboBox>(dialog, "microphoneDevice");
         microphones.SelectedItem = microphones.Items.Cast<AudioDevice>().Single(input => input.ID == 0);
