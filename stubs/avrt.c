@@ -1,7 +1,7 @@
 /* Stand-in for Windows' avrt.dll, built as libavrt.so.
- * AvSetMmThreadCharacteristicsW registers the calling thread for one of the multimedia tasks
- * Windows defines and hands back a handle for it; a task name Windows does not know is refused
- * with ERROR_INVALID_TASK_NAME. AvRevertMmThreadCharacteristics releases the handle. Thread
+ * AvSetMmThreadCharacteristicsW registers the calling thread for one of the two multimedia tasks
+ * Windows defines that the recorder asks for, "Audio" and "Pro Audio", and hands back a handle for
+ * it; another task name is refused with ERROR_INVALID_TASK_NAME. AvRevertMmThreadCharacteristics releases the handle. Thread
  * priorities stay as they are: raising them needs privileges this machine does not give. */
 #include <errno.h>
 #include <stdint.h>
@@ -13,7 +13,7 @@
 struct registration { uint32_t task, index; };
 static uint32_t next_index;
 
-static const char *tasks[] = { "Audio", "Capture", "Distribution", "Games", "Playback", "Pro Audio", "Window Manager" };
+static const char *tasks[] = { "Audio", "Pro Audio" };
 
 /* Windows compares task names without regard to case. */
 static int same(const uint16_t *name, const char *task)

@@ -4,10 +4,10 @@
  * CoCreateInstance creates the device enumerator, and into libMmdevapi.so, whose
  * ActivateAudioInterfaceAsync creates process loopback clients.
  *
- * The machine's endpoints: three render endpoints (two active, one unplugged) and the two capture
- * endpoints winmm's stand-in records (microphone and line-in), with Windows-style ids and
- * Portuguese friendly names. Render endpoint 0 is the default output (endpoint 1 for
- * communications), capture endpoint 0 the default input.
+ * The machine's endpoints: three render endpoints (two active, one unplugged), with Windows-style
+ * ids and Portuguese friendly names. Endpoint 0 is the default output for the console role, the
+ * only default the recorder asks for; it lists no capture endpoints, as it records its inputs
+ * through winmm.
  *
  * What an output "plays", heard through a loopback stream in real time: the 16-bit PCM WAV file
  * named by COREAUDIO_OUTPUT_<n> (n = the render endpoint's index), which starts when the capture
@@ -39,7 +39,6 @@
 
 #define AUDCLNT_E_NOT_INITIALIZED ((HRESULT)0x88890001)
 #define AUDCLNT_E_ALREADY_INITIALIZED ((HRESULT)0x88890002)
-#define AUDCLNT_E_WRONG_ENDPOINT_TYPE ((HRESULT)0x88890003)
 #define AUDCLNT_E_DEVICE_INVALIDATED ((HRESULT)0x88890004)
 #define AUDCLNT_E_NOT_STOPPED ((HRESULT)0x88890005)
 #define AUDCLNT_E_OUT_OF_ORDER ((HRESULT)0x88890007)
@@ -75,10 +74,8 @@ static const GUID IID_IMMDeviceCollection = { 0x0BD7A1BE, 0x7A1A, 0x44DB, { 0x83
 static const GUID IID_IMMDevice = { 0xD666063F, 0x1587, 0x4E43, { 0x81, 0xF1, 0xB9, 0x48, 0xE8, 0x07, 0x36, 0x3F } };
 static const GUID IID_IPropertyStore = { 0x886D8EEB, 0x8CF2, 0x4446, { 0x8D, 0x02, 0xCD, 0xBA, 0x1D, 0xBD, 0xCF, 0x99 } };
 static const GUID IID_IAudioCaptureClient = { 0xC8ADBD64, 0xE71E, 0x48A0, { 0xA4, 0xDE, 0x18, 0x5C, 0x39, 0x5C, 0xD3, 0x17 } };
-/* Device property keys: {A45C254E-DF1C-4EFD-8020-67D146A850E0} 14 friendly name, 2 description;
- * {026E516E-B814-414B-83CD-856D6FEF4822} 2 the adapter's name. */
+/* The friendly name's property key: {A45C254E-DF1C-4EFD-8020-67D146A850E0} 14. */
 static const GUID FMTID_Device = { 0xA45C254E, 0xDF1C, 0x4EFD, { 0x80, 0x20, 0x67, 0xD1, 0x46, 0xA8, 0x50, 0xE0 } };
-static const GUID FMTID_DeviceInterface = { 0x026E516E, 0xB814, 0x414B, { 0x83, 0xCD, 0x85, 0x6D, 0x6F, 0xEF, 0x48, 0x22 } };
 
 typedef struct { GUID fmtid; uint32_t pid; } PROPERTYKEY;
 
@@ -322,24 +319,17 @@ static void tree_refresh(struct tree *tree, int64_t now, uint64_t frame)
 /* ---- IAudioClient and IAudioCaptureClient -------------------------------------------------- */
 
 struct endpoint {
-    int flow;               /* 0 render, 1 capture */
-    int index;              /* among the endpoints of its flow */
+    int index;
     uint32_t state;
     const char *id, *description, *adapter;
 };
 
 static const struct endpoint endpoints[] = {
-    { 0, 0, DEVICE_STATE_ACTIVE, "{0.0.0.00000000}.{5c3f1a7e-8b24-4d0f-9e61-2a7b9c4d8e10}", "Alto-falantes", "Placa de som" },
-    { 0, 1, DEVICE_STATE_ACTIVE, "{0.0.0.00000000}.{a91d6e02-47c3-4b58-8f2e-c03d5b7a6f24}", "Fones de ouvido", "Dispositivo de Áudio USB" },
-    { 0, 2, DEVICE_STATE_UNPLUGGED, "{0.0.0.00000000}.{e7b40c95-1f6a-4c2d-b38e-9d05a1c6f347}", "Monitor LG", "Áudio NVIDIA High Definition" },
-    /* The inputs winmm's stand-in records, under the same endpoint ids. */
-    { 1, 0, DEVICE_STATE_ACTIVE, "{0.0.1.00000000}.{5f3a8c21-7d4e-4b90-a1c6-3e2d9b7f0a01}", "Microfone", "Placa de som" },
-    { 1, 1, DEVICE_STATE_ACTIVE, "{0.0.1.00000000}.{5f3a8c21-7d4e-4b90-a1c6-3e2d9b7f0a02}", "Line-in", "Placa de som" },
+    { 0, DEVICE_STATE_ACTIVE, "{0.0.0.00000000}.{5c3f1a7e-8b24-4d0f-9e61-2a7b9c4d8e10}", "Alto-falantes", "Placa de som" },
+    { 1, DEVICE_STATE_ACTIVE, "{0.0.0.00000000}.{a91d6e02-47c3-4b58-8f2e-c03d5b7a6f24}", "Fones de ouvido", "Dispositivo de Áudio USB" },
+    { 2, DEVICE_STATE_UNPLUGGED, "{0.0.0.00000000}.{e7b40c95-1f6a-4c2d-b38e-9d05a1c6f347}", "Monitor LG", "Áudio NVIDIA High Definition" },
 };
 #define ENDPOINTS ((int)(sizeof endpoints / sizeof endpoints[0]))
-
-/* The default endpoint of each flow per role (eConsole, eMultimedia, eCommunications). */
-static const int defaults[2][3] = { { 0, 0, 1 }, { 3, 3, 3 } };
 
 struct packet { uint64_t index; uint32_t flags; };
 
@@ -418,7 +408,6 @@ static HRESULT client_initialize(client *self, int32_t share, uint32_t flags, in
     if (self->initialized) result = AUDCLNT_E_ALREADY_INITIALIZED;
     else if (share == 1) result = AUDCLNT_E_EXCLUSIVE_MODE_NOT_ALLOWED;
     else if (share != 0 || (flags & ~known) || duration < 0 || periodicity != 0) result = E_INVALIDARG;
-    else if (self->endpoint && self->endpoint->flow != 0) result = AUDCLNT_E_WRONG_ENDPOINT_TYPE;
     /* Only loopback streams exist here: nothing renders to these endpoints. */
     else if (!(flags & AUDCLNT_STREAMFLAGS_LOOPBACK)) result = E_NOTIMPL;
     else if (format->wFormatTag != 1 || format->wBitsPerSample != 16 || format->nChannels < 1 || format->nChannels > 8
@@ -712,8 +701,6 @@ static HRESULT store_get_value(store *self, const PROPERTYKEY *key, PROPVARIANT 
         snprintf(text, sizeof text, "%s (%s)", self->endpoint->description, self->endpoint->adapter);
         return text_value(value, text);
     }
-    if (same_guid(&key->fmtid, &FMTID_Device) && key->pid == 2) return text_value(value, self->endpoint->description);
-    if (same_guid(&key->fmtid, &FMTID_DeviceInterface) && key->pid == 2) return text_value(value, self->endpoint->adapter);
     /* A property the endpoint does not have reads as empty. */
     value->vt = VT_EMPTY;
     return S_OK;
@@ -872,7 +859,7 @@ static HRESULT enumerator_enum_audio_endpoints(enumerator *self, int32_t flow, u
     made->methods = &collection_methods;
     made->refs = 1;
     for (i = 0; i < ENDPOINTS; i++)
-        if ((flow == 2 || endpoints[i].flow == flow) && (endpoints[i].state & mask)) made->items[made->count++] = &endpoints[i];
+        if (flow != 1 && (endpoints[i].state & mask)) made->items[made->count++] = &endpoints[i];
     *out = made;
     return S_OK;
 }
@@ -884,7 +871,9 @@ static HRESULT enumerator_get_default_audio_endpoint(enumerator *self, int32_t f
     if (!out) return E_POINTER;
     *out = NULL;
     if (flow < 0 || flow > 1 || role < 0 || role > 2) return E_INVALIDARG;
-    endpoint = &endpoints[defaults[flow][role]];
+    /* eConsole's output is the only default the recorder asks for. */
+    if (flow != 0 || role != 0) return E_NOTIMPL;
+    endpoint = &endpoints[0];
     if (endpoint->state != DEVICE_STATE_ACTIVE) return E_NOTFOUND;
     *out = device_new(endpoint);
     return *out ? S_OK : E_OUTOFMEMORY;

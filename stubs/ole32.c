@@ -3,7 +3,8 @@
  * initialization count, answering S_OK, S_FALSE or RPC_E_CHANGED_MODE as Windows does.
  * CoCreateInstance creates the one class registered here, MMDevAPI's device enumerator
  * (coreaudio.c), for a thread that initialized COM; other classes are not registered.
- * PropVariantClear frees what a PROPVARIANT owns and empties it. CoCreateFreeThreadedMarshaler
+ * PropVariantClear frees the string of a PROPVARIANT that the property store filled, or leaves an
+ * empty one, and empties it. CoCreateFreeThreadedMarshaler
  * gives the inner unknown of a free-threaded marshaler aggregated by the caller. */
 #include <stdint.h>
 #include <stdlib.h>
@@ -48,11 +49,10 @@ HRESULT CoCreateInstance(const GUID *clsid, void *outer, uint32_t context, const
     return coreaudio_create_enumerator(iid, out);
 }
 
-/* PROPVARIANT on 64-bit Windows: 24 bytes, the type at 0, the value at 8 (a blob's size at 8
- * and its data at 16). */
+/* PROPVARIANT on 64-bit Windows: 24 bytes, the type at 0, the value at 8. */
 struct propvariant {
     uint16_t vt, reserved[3];
-    union { void *pointer; struct { uint32_t size; void *data; } blob; } value;
+    union { void *pointer; uint64_t pad[2]; } value;
 };
 _Static_assert(sizeof(struct propvariant) == 24, "PROPVARIANT is 24 bytes");
 
@@ -60,23 +60,11 @@ HRESULT PropVariantClear(struct propvariant *variant)
 {
     if (!variant) return E_INVALIDARG;
     switch (variant->vt) {
-    case 0: case 1:                                   /* VT_EMPTY, VT_NULL */
-    case 2: case 3: case 4: case 5: case 6: case 7:   /* numbers, currency, dates */
-    case 10: case 11: case 14:                        /* VT_ERROR, VT_BOOL, VT_DECIMAL */
-    case 16: case 17: case 18: case 19: case 20: case 21: case 22: case 23:
-    case 64:                                          /* VT_FILETIME */
+    case 0:                                           /* VT_EMPTY */
         break;
-    case 30: case 31: case 72:                        /* VT_LPSTR, VT_LPWSTR, VT_CLSID */
+    case 31:                                          /* VT_LPWSTR */
         free(variant->value.pointer);
         break;
-    case 65:                                          /* VT_BLOB */
-        free(variant->value.blob.data);
-        break;
-    case 13: {                                        /* VT_UNKNOWN */
-        unknown *object = variant->value.pointer;
-        if (object) object->methods->Release(object);
-        break;
-    }
     default:
         return DISP_E_BADVARTYPE;
     }

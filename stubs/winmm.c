@@ -74,7 +74,6 @@ typedef uint32_t MMRESULT;
 #define MCIERR_PARAM_OVERFLOW 268
 #define MCIERR_MISSING_PARAMETER 273
 #define MCIERR_FILE_NOT_FOUND 275
-#define MCIERR_EXTENSION_NOT_FOUND 281
 #define MCIERR_DUPLICATE_ALIAS 289
 #define MCIERR_MISSING_DEVICE_NAME 292
 #define MCIERR_BAD_TIME_FORMAT 293
@@ -965,12 +964,6 @@ static void close_player(struct player *player)
     pthread_mutex_lock(&mci_lock);
 }
 
-static int extension_is(const char *path, const char *extension)
-{
-    size_t length = strlen(path), wanted = strlen(extension);
-    return length >= wanted && !strcasecmp(path + length - wanted, extension);
-}
-
 static unsigned mci_open(char **words, int count, char *answer, size_t size)
 {
     const char *element = words[1], *type = NULL, *alias = NULL;
@@ -981,11 +974,10 @@ static unsigned mci_open(char **words, int count, char *answer, size_t size)
     for (i = 2; i < count; i++) {
         if (!strcasecmp(words[i], "type") && i + 1 < count) type = words[++i];
         else if (!strcasecmp(words[i], "alias") && i + 1 < count) alias = words[++i];
-        else if (!strcasecmp(words[i], "shareable")) continue;
         else return (!strcasecmp(words[i], "type") || !strcasecmp(words[i], "alias")) ? MCIERR_MISSING_PARAMETER : MCIERR_UNRECOGNIZED_KEYWORD;
     }
-    if (!type) type = extension_is(element, ".wav") ? "waveaudio" : extension_is(element, ".mp3") ? "mpegvideo" : NULL;
-    if (!type) return MCIERR_EXTENSION_NOT_FOUND;
+    /* The recorder always names the device type; none is guessed from the extension. */
+    if (!type) return MCIERR_MISSING_PARAMETER;
     if (strcasecmp(type, "waveaudio") && strcasecmp(type, "mpegvideo")) return MCIERR_INVALID_DEVICE_NAME;
     if (find_player(alias ? alias : element)) return alias ? MCIERR_DUPLICATE_ALIAS : MCIERR_DEVICE_OPEN;
     if (strlen(alias ? alias : element) >= sizeof player->name) return MCIERR_INVALID_DEVICE_NAME;
@@ -1035,10 +1027,6 @@ static unsigned mci_command(char **words, int count, char *answer, size_t size)
         strcasecmp(command, "pause") && strcasecmp(command, "resume") && strcasecmp(command, "stop") &&
         strcasecmp(command, "set") && strcasecmp(command, "status") ? MCIERR_UNRECOGNIZED_COMMAND : MCIERR_MISSING_DEVICE_NAME;
     if (!strcasecmp(command, "open")) return mci_open(words, count, answer, size);
-    if (!strcasecmp(command, "close") && !strcasecmp(words[1], "all")) {
-        while (players) close_player(players);
-        return 0;
-    }
     if (strcasecmp(command, "close") && strcasecmp(command, "play") && strcasecmp(command, "pause") &&
         strcasecmp(command, "resume") && strcasecmp(command, "stop") && strcasecmp(command, "set") &&
         strcasecmp(command, "status")) return MCIERR_UNRECOGNIZED_COMMAND;
@@ -1049,7 +1037,7 @@ static unsigned mci_command(char **words, int count, char *answer, size_t size)
             return count < 3 ? MCIERR_MISSING_PARAMETER : MCIERR_UNRECOGNIZED_KEYWORD;
         if (count < 5) return MCIERR_MISSING_PARAMETER;
         if (count > 5) return MCIERR_UNRECOGNIZED_KEYWORD;
-        return !strcasecmp(words[4], "milliseconds") || !strcasecmp(words[4], "ms") ? 0 : MCIERR_BAD_TIME_FORMAT;
+        return !strcasecmp(words[4], "milliseconds") ? 0 : MCIERR_BAD_TIME_FORMAT;
     }
     if (count > 2) return MCIERR_UNRECOGNIZED_KEYWORD;
     if (!strcasecmp(command, "close")) close_player(player);
