@@ -1,8 +1,9 @@
 /* Stand-in for Windows' avrt.dll, built as libavrt.so.
  * AvSetMmThreadCharacteristicsW registers the calling thread for one of the two multimedia tasks
  * Windows defines that the recorder asks for, "Audio" and "Pro Audio", and hands back a handle for
- * it; another task name is refused with ERROR_INVALID_TASK_NAME. AvRevertMmThreadCharacteristics releases the handle. Thread
- * priorities stay as they are: raising them needs privileges this machine does not give. */
+ * it; another task name is refused with ERROR_INVALID_TASK_NAME. AvRevertMmThreadCharacteristics
+ * releases the handle. Thread priorities stay as they are: raising them needs privileges this
+ * machine does not give. */
 #include <errno.h>
 #include <stdint.h>
 #include <stdlib.h>

@@ -4,8 +4,8 @@
  * CoCreateInstance creates the one class registered here, MMDevAPI's device enumerator
  * (coreaudio.c), for a thread that initialized COM; other classes are not registered.
  * PropVariantClear frees the string of a PROPVARIANT that the property store filled, or leaves an
- * empty one, and empties it. CoCreateFreeThreadedMarshaler
- * gives the inner unknown of a free-threaded marshaler aggregated by the caller. */
+ * empty one, and empties it. CoCreateFreeThreadedMarshaler gives the inner unknown of a
+ * free-threaded marshaler aggregated by the caller. */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
