@@ -85,6 +85,10 @@ namespace FalaNativa {
           Call(voice, "Speak", text, 3 | 16);
         }
         return true;
+      } catch (InvalidOperationException) {
+        // A voice that is not installed fails only this request: Select kept the previous voice,
+        // so no failure is latched and another voice can speak without a Reset.
+        return false;
       } catch (Exception) { failed = true; Stop(); return false; }
     }
     public SpeechVoice[] Voices() {
