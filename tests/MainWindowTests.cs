@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using System.Xml.Serialization;
 using GravadorDeAudio.Audio;
 using GravadorDeAudio.Config;
 using GravadorDeAudio.UI;
@@ -48,6 +49,16 @@ public class MainWindowTests : IDisposable {
     Assert.True(form.IsDisposed);
     Assert.Equal(new string[0], boxes.Shown);
     Assert.Equal("entrevista", AppConfig.Load().OutputFileName);
+
+    // A file from a version without the Schedule shortcut, where Record took Schedule's keys.
+    var older = Config();
+    older.Shortcuts = KeyboardShortcuts.Defaults().Where(binding => binding.Action != KeyboardShortcuts.Schedule).ToList();
+    older.Shortcuts[0].KeyCode = (int)Keys.G;
+    older.Shortcuts[0].Shift = true;
+    using (var stream = File.Create(file)) new XmlSerializer(typeof(AppConfig)).Serialize(stream, older);
+    var loaded = AppConfig.Load();
+    Assert.Equal("Control+Shift+G", loaded.GetShortcut(KeyboardShortcuts.Record).Describe());
+    Assert.Equal("Sem atalho", loaded.GetShortcut(KeyboardShortcuts.Schedule).Describe());
   }
 
   [Fact]
@@ -172,20 +183,35 @@ public class MainWindowTests : IDisposable {
   public void ScheduleSavedIsListedKeptAndHoldsThePowerRequestWhileWaiting() {
     string power = Path.Combine(Ui.Home, "power-requests");
     Environment.SetEnvironmentVariable("KERNEL32_POWER_REQUESTS_FILE", power);
-    Open(Config());
-    string listed = null;
+    var config = Config();
+    // One stored without options, which the list asks to mend by editing it.
+    var bare = Waiting(config, false);
+    bare.Title = "Sem opções";
+    bare.Options = null;
+    bare.Enabled = false;
+    config.Schedules.Add(bare);
+    Open(config);
+    string[] listed = null;
     using (Ui.OnDialog<FormSchedule>(edit => {
-      Ui.Find<TextBox>(edit, "scheduleTitle").Text = "Aula de quinta";
+      var title = Ui.Find<TextBox>(edit, "scheduleTitle");
+      if (title.Text == bare.Title) Ui.Find<Button>(edit, "useCurrentOptions").PerformClick();
+      else title.Text = "Aula de quinta";
       Ui.Find<Button>(edit, "confirmSchedule").PerformClick();
     }))
     using (Ui.OnDialog<FormScheduleList>(list => {
+      var rows = Ui.Find<ListView>(list, "scheduleList");
+      rows.Items[0].Selected = true;
+      Ui.Find<Button>(list, "editSchedule").PerformClick();
       Ui.Find<Button>(list, "newSchedule").PerformClick();
-      listed = Ui.Find<ListView>(list, "scheduleList").Items.Cast<ListViewItem>().Single().Text;
+      listed = rows.Items.Cast<ListViewItem>().Select(row => row.Text).ToArray();
       list.Close();
     }))
       Ui.Find<Button>(form, "btnAgendar").PerformClick();
-    Assert.Equal("Aula de quinta", listed);
-    Assert.Equal("Aula de quinta", AppConfig.Load().Schedules.Single().Title);
+    Assert.Contains("Aula de quinta", listed);
+    var saved = AppConfig.Load().Schedules;
+    Assert.Equal(new[] { "Sem opções", "Aula de quinta" }, saved.Select(plan => plan.Title));
+    Assert.NotNull(saved[0].Options);
+    Assert.Empty(boxes.Shown);
     Assert.Equal("SYSTEM\tGravador de Áudio: gravação agendada\n", File.ReadAllText(power));
     boxes.Answer = DialogResult.Yes;
     form.Close();

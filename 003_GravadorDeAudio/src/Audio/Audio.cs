@@ -504,7 +504,9 @@ namespace GravadorDeAudio.Audio
             // uses are closed.
             if (!ReferenceEquals(worker, Thread.CurrentThread) && !worker.Join(5000)) throw new TimeoutException("A saída da pré-escuta ainda está sendo encerrada.");
             lock (sync) waiting.Clear();
-            newData.Close(); completed.Close(); ready.Close();
+            // Called from the worker itself (a Failed handler), the events stay open: its finally
+            // still sets them after this returns.
+            if (!ReferenceEquals(worker, Thread.CurrentThread)) { newData.Close(); completed.Close(); ready.Close(); }
         }
     }
 }

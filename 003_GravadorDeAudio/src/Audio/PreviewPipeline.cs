@@ -53,6 +53,8 @@ namespace GravadorDeAudio.Audio
         public void Start()
         {
             if (IsActive) return;
+            // A session that a failure ended without Stop still holds its devices and queue.
+            Stop();
             try
             {
                 processing = new MicrophoneEffectsProcessor(

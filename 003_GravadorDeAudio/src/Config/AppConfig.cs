@@ -84,7 +84,9 @@ namespace GravadorDeAudio.Config
             GuidedHelpDelayMilliseconds = 650;
             LastOutputDirectory = "";
             OutputFileName = "";
-            Shortcuts = KeyboardShortcuts.Defaults();
+            // Left empty: XmlSerializer adds a file's bindings to this list, and defaults already
+            // in it would count as stored. Normalize fills in every action from the defaults.
+            Shortcuts = new List<ShortcutBinding>();
         }
 
         public void Normalize()

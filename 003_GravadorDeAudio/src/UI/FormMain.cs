@@ -572,7 +572,7 @@ namespace GravadorDeAudio.UI {
             btnPausar.Enabled = false;
             btnMinimizar.Enabled = false;
             gbFonteAudio.Enabled = true;
-            gbDispositivo.Enabled = AudioSourceSelection.UsesMicrophone(config.SourceType);
+            cbMicrofone.Enabled = gbDispositivo.Enabled = AudioSourceSelection.UsesMicrophone(config.SourceType);
             gbFormato.Enabled = true;
             gbDestino.Enabled = true;
             lblStatus.Text = "Status: Gravação salva";

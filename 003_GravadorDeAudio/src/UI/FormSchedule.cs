@@ -36,7 +36,8 @@ namespace GravadorDeAudio.UI
         internal FormSchedule(RecordingSchedule plan, Func<RecordingSchedule, string> persist, Func<RecordingProfile> captureOptions)
         {
             original = plan.Copy();
-            options = plan.Options.Copy();
+            // A plan saved without options opens too, so they can be chosen here.
+            options = plan.Options == null ? null : plan.Options.Copy();
             save = persist;
             capture = captureOptions;
             Text = "Editar agenda";
@@ -108,7 +109,7 @@ namespace GravadorDeAudio.UI
             // from one and the time from the other.
             startDate.Value = startTime.Value = start;
             endDate.Value = endTime.Value = end;
-            summary.Text = options.Describe();
+            summary.Text = options == null ? "Opções não disponíveis; use as opções atuais de gravação." : options.Describe();
             weekDays.Enabled = weekly.Checked;
             weekly.CheckedChanged += delegate { weekDays.Enabled = weekly.Checked; };
             // capture may throw. Its message is shown, and the earlier options stay in place.
@@ -151,8 +152,8 @@ namespace GravadorDeAudio.UI
                 for (int i = 0; i < 7; i++) if (days[i].Checked) plan.WeekDays |= 1 << i;
                 // A copy is stored so that a later "use current options" click in this dialog
                 // cannot change a plan that was already handed to save.
-                plan.Options = options.Copy();
-                plan.UseCompressor = options.UseCompressor;
+                // Without options the plan keeps none, and save asks for them.
+                if (options != null) { plan.Options = options.Copy(); plan.UseCompressor = options.UseCompressor; }
                 plan.KeepComputerAwake = keepAwake.Checked;
                 // Saving always clears Started, so an edited plan is treated as not yet running.
                 plan.Started = false;
