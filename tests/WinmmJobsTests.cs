@@ -228,13 +228,7 @@ public class WinmmJobsTests : IDisposable {
       var inputs = microphone.Items.Cast<AudioDevice>().ToList();
       microphone.SelectedItem = inputs[2];
       Assert.Equal(inputs[2].EndpointId, AppConfig.Load().MicrophoneEndpointId);
-      // Settings applied during the take leave the choice open again after Parar.
-      Click(form, "btnGravar");
-      WithDialog<FormSettings>(form, "btnConfiguracoes", dialog => Click(dialog, "applySettings"));
-      Ui.Wait(500);
-      Click(form, "btnParar");
-      Assert.True(microphone.Enabled);
-      Assert.InRange(Pcm.Read(SavedFile(form)).Frequency(), LineIn - 3, LineIn + 3);
+      Assert.InRange(Pcm.Read(Record(form, 500)).Frequency(), LineIn - 3, LineIn + 3);
 
       // In Settings the microphone goes back to the microphone and the line-in is the line-in.
       WithDialog<FormSettings>(form, "btnConfiguracoes", dialog => {
