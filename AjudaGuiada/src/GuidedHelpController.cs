@@ -140,7 +140,7 @@ namespace AjudaGuiada {
     }
 
     public void SetHint(Control control, string text) {
-      SetHint(control, Target => text ?? "");
+      SetHint(control, target => text ?? "");
     }
 
     public void SetHint(Control control, Func<Control, string> provider) {
@@ -166,7 +166,7 @@ namespace AjudaGuiada {
     }
 
     public void SetShortcut(Control control, Keys keys, bool global, string action) {
-      SetShortcut(control, Target => new GuidedHelpShortcut(action, keys, global));
+      SetShortcut(control, target => new GuidedHelpShortcut(action, keys, global));
     }
 
     public void SetShortcut(Control control, Func<Control, GuidedHelpShortcut> provider) {
@@ -325,9 +325,9 @@ namespace AjudaGuiada {
       if (control == null) {
         return "";
       }
-      var selection = control as ListBox;
+      var list = control as ListBox;
       var combo = control as ComboBox;
-      string index = selection != null ? selection.SelectedIndex.ToString()
+      string index = list != null ? list.SelectedIndex.ToString()
         : combo != null ? combo.SelectedIndex.ToString() : "";
       return (control.AccessibleName ?? "") + "|" + index + "|" + ShortcutText(control);
     }
@@ -339,15 +339,15 @@ namespace AjudaGuiada {
       // Forms opened after construction get their own notification control here; forms without a
       // handle or owned by another thread are skipped because adding a child control to them would
       // fail.
-      foreach (Form form in Application.OpenForms.Cast<Form>().Where(Item => Item.TopLevel && Item.IsHandleCreated && !Item.InvokeRequired).ToArray()) {
+      foreach (Form form in Application.OpenForms.Cast<Form>().Where(open => open.TopLevel && open.IsHandleCreated && !open.InvokeRequired).ToArray()) {
         AttachForm(form);
       }
       // Removes disposed controls so the dictionaries do not keep them alive or answer for a
       // control that no longer exists.
-      foreach (Control stale in hints.Keys.Where(Item => Item.IsDisposed).ToArray()) {
+      foreach (Control stale in hints.Keys.Where(control => control.IsDisposed).ToArray()) {
         hints.Remove(stale);
       }
-      foreach (Control stale in shortcuts.Keys.Where(Item => Item.IsDisposed).ToArray()) {
+      foreach (Control stale in shortcuts.Keys.Where(control => control.IsDisposed).ToArray()) {
         shortcuts.Remove(stale);
       }
       Control current = keyboard.FocusedControl();

@@ -33,8 +33,8 @@ namespace FalaNativa {
           bool found = false;
           matches = Call(search, "GetVoices", "", "");
           // The voice count is capped at 4096, so a bad Count cannot drive an unbounded COM loop.
-          for (int index = Math.Min(4096, Convert.ToInt32(Get(matches, "Count"), CultureInfo.InvariantCulture)), loop = 0; loop < index; loop++) {
-            object item = Call(matches, "Item", loop);
+          for (int count = Math.Min(4096, Convert.ToInt32(Get(matches, "Count"), CultureInfo.InvariantCulture)), index = 0; index < count; index++) {
+            object item = Call(matches, "Item", index);
             try {
               // Voice ids are compared ignoring case, which matches the OrdinalIgnoreCase lookups
               // used in the settings navigator.
@@ -93,24 +93,24 @@ namespace FalaNativa {
     }
     public SpeechVoice[] Voices() {
       if (!SpeechPlatform.Windows) return new SpeechVoice[0];
-      object item = null;
+      object search = null;
       object matches = null;
       List<SpeechVoice> found = new List<SpeechVoice>();
       try {
-        item = Create();
-        matches = Call(item, "GetVoices", "", "");
-        for (int index = Math.Min(4096, Convert.ToInt32(Get(matches, "Count"), CultureInfo.InvariantCulture)), loop = 0; loop < index; loop++) {
-          object value = null;
+        search = Create();
+        matches = Call(search, "GetVoices", "", "");
+        for (int count = Math.Min(4096, Convert.ToInt32(Get(matches, "Count"), CultureInfo.InvariantCulture)), index = 0; index < count; index++) {
+          object item = null;
           try {
-            value = Call(matches, "Item", loop);
+            item = Call(matches, "Item", index);
             // A voice whose Id or description cannot be read is skipped, and the rest are still
             // listed.
-            found.Add(new SpeechVoice { Id = Convert.ToString(Get(value, "Id")), Name = Convert.ToString(Call(value, "GetDescription", 0)) });
+            found.Add(new SpeechVoice { Id = Convert.ToString(Get(item, "Id")), Name = Convert.ToString(Call(item, "GetDescription", 0)) });
           } catch (Exception) { }
-          finally { Release(value); }
+          finally { Release(item); }
         }
       } catch (Exception) { }
-      finally { Release(matches); Release(item); }
+      finally { Release(matches); Release(search); }
       // The list is sorted by display name in the current culture, ignoring case, so the order
       // shown to the user follows locale rules.
       return found.OrderBy(delegate(SpeechVoice v) { return v.Name; }, StringComparer.CurrentCultureIgnoreCase).ToArray();
@@ -229,7 +229,7 @@ namespace FalaNativa {
       }
       return name;
     }
-    public static string CurrentLine(TextBoxBase box) { if (Protected(box)) return "Caixa de senha"; string text = box.Text; return LineAt(text, box.SelectionStart); }
+    public static string CurrentLine(TextBoxBase box) { if (Protected(box)) return "Caixa de senha"; return LineAt(box.Text, box.SelectionStart); }
     public static string LineAt(string source, int position) {
       source = source ?? "";
       position = Math.Max(0, Math.Min(position, source.Length));

@@ -14,7 +14,7 @@ namespace FalaNativa
     /// </summary>
     internal sealed class NativeAccessibilityHooks : IDisposable
     {
-        private readonly int process;
+        private readonly int processId;
 
         [DllImport("user32.dll")]
         private static extern IntPtr GetForegroundWindow();
@@ -38,7 +38,7 @@ namespace FalaNativa
         public NativeAccessibilityHooks(INativeSpeechHost host)
         {
             using (var current = Process.GetCurrentProcess())
-                process = current.Id;
+                processId = current.Id;
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace FalaNativa
                 return FocusedControl() != null;
             int owner;
             GetWindowThreadProcessId(GetForegroundWindow(), out owner);
-            return owner == process;
+            return owner == processId;
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace FalaNativa
         private readonly SpeechSettingsNavigator navigator;
         private readonly HashSet<Control> controls = new HashSet<Control>();
         private readonly HashSet<ToolStripItem> items = new HashSet<ToolStripItem>();
-        private readonly DialogSpeechGate managedDialogs = new DialogSpeechGate();
+        private readonly DialogSpeechGate dialogGate = new DialogSpeechGate();
         private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 700 };
         private Control lastFocus;
         private ToolStripItem lastMenu;
@@ -363,10 +363,10 @@ namespace FalaNativa
             // Any key press inside a form counts as input for the dialog gate, which decides
             // whether later focus changes in a modal dialog are read.
             if (dialog != null)
-                managedDialogs.Input(dialog.Handle);
-            // 0x2D is the Insert key; the high bit of GetKeyState means it is held down right now.
+                dialogGate.Input(dialog.Handle);
+            // The high bit of GetKeyState means the Insert key is held down right now.
             bool insert = SpeechPlatform.Windows
-                && (GetKeyState(0x2D) & 0x8000) != 0;
+                && (GetKeyState((int)Keys.Insert) & 0x8000) != 0;
             return HandleSpeechKey(
                 (Keys)message.WParam.ToInt32(),
                 Control.ModifierKeys,
@@ -383,7 +383,7 @@ namespace FalaNativa
             lastFocus = control;
             var dialog = control.FindForm();
             if (dialog != null && dialog.Modal
-                && !managedDialogs.MayReadFocus(dialog.Handle))
+                && !dialogGate.MayReadFocus(dialog.Handle))
                 return;
             Say(SpeechDescription.Describe(control), true);
         }
@@ -441,7 +441,7 @@ namespace FalaNativa
             // A modal dialog is read in full once when it first appears; Begin returns false for a
             // handle it already tracks.
             if (form.Visible && form.Modal && SpeechActive
-                && managedDialogs.Begin(form.Handle))
+                && dialogGate.Begin(form.Handle))
             {
                 ReadWindow(form);
                 // Stops Idle from reading the focused control right after the whole dialog was
@@ -466,16 +466,16 @@ namespace FalaNativa
                     managedForm.FormClosed += delegate
                     {
                         if (managedForm.IsHandleCreated)
-                            managedDialogs.Close(managedForm.Handle);
+                            dialogGate.Close(managedForm.Handle);
                     };
                 // Dropping the control here keeps the set from holding disposed controls and lets
                 // the gate forget a form's handle.
                 control.Disposed += delegate
                 {
                     controls.Remove(control);
-                    var managedControl = control as Form;
-                    if (managedControl != null && managedControl.IsHandleCreated)
-                        managedDialogs.Close(managedControl.Handle);
+                    var form = control as Form;
+                    if (form != null && form.IsHandleCreated)
+                        dialogGate.Close(form.Handle);
                 };
                 var text = control as TextBoxBase;
                 if (text != null)
