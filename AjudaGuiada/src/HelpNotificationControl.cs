@@ -9,7 +9,7 @@ namespace AjudaGuiada {
   /// running screen reader speaks the help text.
   /// </summary>
   [ComVisible(true)]
-  public sealed class HelpNotificationControl : Control, IHelpNotificationProvider {
+  public sealed class HelpNotificationControl : Control, IRawElementProviderSimple {
     private const int WM_GETOBJECT = 0x003D;
     private const int UiaRootObjectId = -25;
     private const int UIA_NamePropertyId = 30005;
@@ -18,14 +18,14 @@ namespace AjudaGuiada {
     private const int NotificationProcessing_MostRecent = 3;
 
     [DllImport("UIAutomationCore.dll", CharSet = CharSet.Unicode)]
-    private static extern int UiaRaiseNotificationEvent(IHelpNotificationProvider provider, int kind, int processing,
+    private static extern int UiaRaiseNotificationEvent(IRawElementProviderSimple provider, int kind, int processing,
       [MarshalAs(UnmanagedType.BStr)] string text, [MarshalAs(UnmanagedType.BStr)] string activityId);
 
     [DllImport("UIAutomationCore.dll")]
-    private static extern IntPtr UiaReturnRawElementProvider(IntPtr window, IntPtr wParam, IntPtr lParam, IHelpNotificationProvider provider);
+    private static extern IntPtr UiaReturnRawElementProvider(IntPtr window, IntPtr wParam, IntPtr lParam, IRawElementProviderSimple provider);
 
     [DllImport("UIAutomationCore.dll")]
-    private static extern int UiaHostProviderFromHwnd(IntPtr window, out IHelpNotificationProvider provider);
+    private static extern int UiaHostProviderFromHwnd(IntPtr window, out IRawElementProviderSimple provider);
 
     public HelpNotificationControl() {
       TabStop = false;
@@ -67,9 +67,9 @@ namespace AjudaGuiada {
       return propertyId == UIA_NamePropertyId ? AccessibleName : null;
     }
 
-    public IHelpNotificationProvider HostRawElementProvider {
+    public IRawElementProviderSimple HostRawElementProvider {
       get {
-        IHelpNotificationProvider host;
+        IRawElementProviderSimple host;
         return UiaHostProviderFromHwnd(Handle, out host) < 0 ? null : host;
       }
     }

@@ -9,13 +9,13 @@ namespace AjudaGuiada {
   [Guid("d6dd68d1-86fd-4332-8666-9abedea2d24c"),
    InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
   [ComVisible(true)]
-  public interface IHelpNotificationProvider {
+  public interface IRawElementProviderSimple {
     int ProviderOptions { get; }
     [return: MarshalAs(UnmanagedType.IUnknown)]
     object GetPatternProvider(int patternId);
     [return: MarshalAs(UnmanagedType.Struct)]
     object GetPropertyValue(int propertyId);
-    IHelpNotificationProvider HostRawElementProvider {
+    IRawElementProviderSimple HostRawElementProvider {
       [return: MarshalAs(UnmanagedType.Interface)]
       get;
     }
@@ -25,7 +25,7 @@ namespace AjudaGuiada {
   /// Field order and types follow the native message structure layout; changing them breaks
   /// marshalling.
   /// </summary>
-  public struct NativeHelpMessage {
+  public struct MSG {
     public IntPtr Window;
     public uint Message;
     public IntPtr WParam;
