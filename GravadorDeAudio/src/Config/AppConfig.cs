@@ -357,7 +357,7 @@ namespace GravadorDeAudio.Config
         {
             return KeyCode != 0
                 && !Windows
-                && ((int)keyData & 0xffff) == KeyCode
+                && (int)(keyData & Keys.KeyCode) == KeyCode
                 && (((keyData & Keys.Control) != 0) == Control)
                 && (((keyData & Keys.Alt) != 0) == Alt)
                 && (((keyData & Keys.Shift) != 0) == Shift);
@@ -489,14 +489,14 @@ namespace GravadorDeAudio.Config
             // shortcuts with the same keys. Keep one intentional owner and
             // disable the conflicting versions instead of discarding every
             // personalization.
-            foreach (ShortcutBinding result_item in result)
+            foreach (ShortcutBinding binding in result)
             {
-                if (exactlyImported.Contains(result_item.Action)) continue;
+                if (exactlyImported.Contains(binding.Action)) continue;
                 foreach (ShortcutBinding winner in result)
                 {
-                    if (exactlyImported.Contains(winner.Action) && SameBinding(result_item, winner))
+                    if (exactlyImported.Contains(winner.Action) && SameBinding(binding, winner))
                     {
-                        result_item.KeyCode = 0;
+                        binding.KeyCode = 0;
                         break;
                     }
                 }
@@ -668,68 +668,68 @@ namespace GravadorDeAudio.Config
         /// </summary>
         internal static RecordingProfile FromConfig(AppConfig config)
         {
-            RecordingProfile schedule = new RecordingProfile();
-            schedule.SourceType = config.SourceType;
-            schedule.FormatType = config.FormatType;
-            schedule.MicrophoneId = config.MicrophoneId;
-            schedule.MicrophoneEndpointId = config.MicrophoneEndpointId;
-            schedule.MicrophoneName = config.MicrophoneName;
-            schedule.SystemAudioDeviceId = config.SystemAudioDeviceId;
-            schedule.SystemAudioDeviceName = config.SystemAudioDeviceName;
-            schedule.LineInDeviceId = config.LineInDeviceId;
-            schedule.LineInEndpointId = config.LineInEndpointId;
-            schedule.LineInDeviceName = config.LineInDeviceName;
-            schedule.SampleRate = config.SampleRate;
-            schedule.Channels = config.Channels;
-            schedule.Mp3BitrateKbps = config.Mp3BitrateKbps;
-            schedule.LowGainDb = config.LowGainDb;
-            schedule.MidGainDb = config.MidGainDb;
-            schedule.HighGainDb = config.HighGainDb;
-            schedule.EqualizerEnabled = config.EqualizerEnabled;
-            schedule.ReverbMix = config.ReverbMix;
-            schedule.ReverbRoomSize = config.ReverbRoomSize;
-            schedule.ReverbPreDelayMilliseconds = config.ReverbPreDelayMilliseconds;
-            schedule.ReverbEqualizerEnabled = config.ReverbEqualizerEnabled;
-            schedule.ReverbLowGainDb = config.ReverbLowGainDb;
-            schedule.ReverbMidGainDb = config.ReverbMidGainDb;
-            schedule.ReverbHighGainDb = config.ReverbHighGainDb;
-            schedule.CompressorTargetDb = config.CompressorTargetDb;
-            schedule.CompressorMaximumGainDb = config.CompressorMaximumGainDb;
-            schedule.CaptureApplicationAudio = config.CaptureApplicationAudio;
-            schedule.ApplicationFallback = config.ApplicationFallback;
-            schedule.ApplicationTargets = AudioSourceSelection.CopyTargets(config.ApplicationTargets, config.ApplicationTarget);
-            schedule.ApplicationTarget = config.ApplicationTarget == null
+            RecordingProfile profile = new RecordingProfile();
+            profile.SourceType = config.SourceType;
+            profile.FormatType = config.FormatType;
+            profile.MicrophoneId = config.MicrophoneId;
+            profile.MicrophoneEndpointId = config.MicrophoneEndpointId;
+            profile.MicrophoneName = config.MicrophoneName;
+            profile.SystemAudioDeviceId = config.SystemAudioDeviceId;
+            profile.SystemAudioDeviceName = config.SystemAudioDeviceName;
+            profile.LineInDeviceId = config.LineInDeviceId;
+            profile.LineInEndpointId = config.LineInEndpointId;
+            profile.LineInDeviceName = config.LineInDeviceName;
+            profile.SampleRate = config.SampleRate;
+            profile.Channels = config.Channels;
+            profile.Mp3BitrateKbps = config.Mp3BitrateKbps;
+            profile.LowGainDb = config.LowGainDb;
+            profile.MidGainDb = config.MidGainDb;
+            profile.HighGainDb = config.HighGainDb;
+            profile.EqualizerEnabled = config.EqualizerEnabled;
+            profile.ReverbMix = config.ReverbMix;
+            profile.ReverbRoomSize = config.ReverbRoomSize;
+            profile.ReverbPreDelayMilliseconds = config.ReverbPreDelayMilliseconds;
+            profile.ReverbEqualizerEnabled = config.ReverbEqualizerEnabled;
+            profile.ReverbLowGainDb = config.ReverbLowGainDb;
+            profile.ReverbMidGainDb = config.ReverbMidGainDb;
+            profile.ReverbHighGainDb = config.ReverbHighGainDb;
+            profile.CompressorTargetDb = config.CompressorTargetDb;
+            profile.CompressorMaximumGainDb = config.CompressorMaximumGainDb;
+            profile.CaptureApplicationAudio = config.CaptureApplicationAudio;
+            profile.ApplicationFallback = config.ApplicationFallback;
+            profile.ApplicationTargets = AudioSourceSelection.CopyTargets(config.ApplicationTargets, config.ApplicationTarget);
+            profile.ApplicationTarget = config.ApplicationTarget == null
                 ? null : config.ApplicationTarget.Copy();
-            schedule.OutputDirectory = config.LastOutputDirectory;
-            schedule.OutputFileName = config.OutputFileName;
-            schedule.NormalizeSource();
-            return schedule;
+            profile.OutputDirectory = config.LastOutputDirectory;
+            profile.OutputFileName = config.OutputFileName;
+            profile.NormalizeSource();
+            return profile;
         }
 
         internal static RecordingProfile Capture(AppConfig config, AudioEffects effects, string directory, string name)
         {
-            RecordingProfile schedule = FromConfig(config);
+            RecordingProfile profile = FromConfig(config);
             // The live effect settings override the values copied from the configuration,
             // including whether reverb and the compressor are on.
             AudioEffectParameters parameters = effects.CaptureParameters();
-            schedule.LowGainDb = parameters.LowGainDb;
-            schedule.MidGainDb = parameters.MidGainDb;
-            schedule.HighGainDb = parameters.HighGainDb;
-            schedule.EqualizerEnabled = parameters.EqualizerEnabled;
-            schedule.ReverbEnabled = parameters.ReverbEnabled;
-            schedule.ReverbMix = parameters.ReverbMix;
-            schedule.ReverbRoomSize = parameters.ReverbRoomSize;
-            schedule.ReverbPreDelayMilliseconds = parameters.ReverbPreDelayMilliseconds;
-            schedule.ReverbEqualizerEnabled = parameters.ReverbEqualizerEnabled;
-            schedule.ReverbLowGainDb = parameters.ReverbLowGainDb;
-            schedule.ReverbMidGainDb = parameters.ReverbMidGainDb;
-            schedule.ReverbHighGainDb = parameters.ReverbHighGainDb;
-            schedule.CompressorTargetDb = parameters.CompressorTargetDb;
-            schedule.CompressorMaximumGainDb = parameters.CompressorMaximumGainDb;
-            schedule.UseCompressor = parameters.CompressorEnabled;
-            schedule.OutputDirectory = directory;
-            schedule.OutputFileName = name;
-            return schedule;
+            profile.LowGainDb = parameters.LowGainDb;
+            profile.MidGainDb = parameters.MidGainDb;
+            profile.HighGainDb = parameters.HighGainDb;
+            profile.EqualizerEnabled = parameters.EqualizerEnabled;
+            profile.ReverbEnabled = parameters.ReverbEnabled;
+            profile.ReverbMix = parameters.ReverbMix;
+            profile.ReverbRoomSize = parameters.ReverbRoomSize;
+            profile.ReverbPreDelayMilliseconds = parameters.ReverbPreDelayMilliseconds;
+            profile.ReverbEqualizerEnabled = parameters.ReverbEqualizerEnabled;
+            profile.ReverbLowGainDb = parameters.ReverbLowGainDb;
+            profile.ReverbMidGainDb = parameters.ReverbMidGainDb;
+            profile.ReverbHighGainDb = parameters.ReverbHighGainDb;
+            profile.CompressorTargetDb = parameters.CompressorTargetDb;
+            profile.CompressorMaximumGainDb = parameters.CompressorMaximumGainDb;
+            profile.UseCompressor = parameters.CompressorEnabled;
+            profile.OutputDirectory = directory;
+            profile.OutputFileName = name;
+            return profile;
         }
 
         internal void NormalizeSource()

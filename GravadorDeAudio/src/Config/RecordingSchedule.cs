@@ -400,13 +400,13 @@ namespace GravadorDeAudio.Config
       // reports the occurrence as interrupted instead of recording it twice.
       plan.Started = true; plan.LastOccurrenceStartUtc = plan.StartUtc;
       plan.LastResult = "Preparando a ocorrência.";
-      string persist = Commit(candidate);
+      string saveError = Commit(candidate);
       // If the save fails, only the live list is changed: the plan is disabled there so the next
       // Poll does not keep retrying it.
-      if (persist != null) {
-        foreach (RecordingSchedule item in plans) if (item.Id == next.Id) { item.Enabled = false; item.LastResult = "Falha ao guardar a preparação: " + persist; }
-        Revision++; Error = persist;
-        return new ScheduleAction { Command = ScheduleCommand.Missed, Plan = next, Message = "A agenda não iniciou: não foi possível guardar sua preparação. " + persist };
+      if (saveError != null) {
+        foreach (RecordingSchedule item in plans) if (item.Id == next.Id) { item.Enabled = false; item.LastResult = "Falha ao guardar a preparação: " + saveError; }
+        Revision++; Error = saveError;
+        return new ScheduleAction { Command = ScheduleCommand.Missed, Plan = next, Message = "A agenda não iniciou: não foi possível guardar sua preparação. " + saveError };
       }
       running = plan.Copy(); phase = ScheduleState.Starting; Revision++;
       return new ScheduleAction { Command = ScheduleCommand.Start, Plan = running.Copy() };

@@ -152,13 +152,13 @@ namespace GravadorDeAudio.UI
                 {
                     // A new schedule defaults to five minutes from now, truncated to the minute,
                     // lasting one hour; at 14:32:47 it starts at 14:37:00 and ends at 15:37:00.
-                    DateTime now = DateTime.Now.AddMinutes(5.0);
-                    now = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0);
-                    item = RecordingSchedule.FromLocal(now, now.AddHours(1.0), true);
+                    DateTime start = DateTime.Now.AddMinutes(5.0);
+                    start = new DateTime(start.Year, start.Month, start.Day, start.Hour, start.Minute, 0);
+                    item = RecordingSchedule.FromLocal(start, start.AddHours(1.0), true);
                     item.Options = capture();
                     // The weekday mask has one bit per DayOfWeek, Sunday being bit 0; a Wednesday
                     // start gives 1 << 3 = 8, so a weekly repeat begins on that day only.
-                    item.WeekDays = (int)(1 << (int)now.DayOfWeek);
+                    item.WeekDays = 1 << (int)start.DayOfWeek;
                 }
                 else
                 {

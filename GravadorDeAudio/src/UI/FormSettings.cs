@@ -111,7 +111,7 @@ namespace GravadorDeAudio.UI
             channels.Items.AddRange(new object[] { "Mono (1 canal)", "Estéreo (2 canais)" });
             foreach (int kbps in new[] { 32, 40, 48, 56, 64, 80, 96, 112, 128, 160, 192, 224, 256, 320 })
                 bitrate.Items.Add(kbps);
-            // Index 0 is WAV and 1 is MP3, matching the item order above. A FormType outside 0..1
+            // Index 0 is WAV and 1 is MP3, matching the item order above. A FormatType outside 0..1
             // would throw here.
             format.SelectedIndex = config.FormatType;
             // Channels are stored as a count (1 or 2) and shown as an index (0 or 1).
@@ -294,8 +294,7 @@ namespace GravadorDeAudio.UI
         bool ApplySettings()
         {
             List<ShortcutBinding> bindings = shortcutEditor.Bindings;
-            string shortcutError = KeyboardShortcuts.Validate(bindings);
-            string error = shortcutError;
+            string error = KeyboardShortcuts.Validate(bindings);
             string title = "Atalhos";
             if (error == null && !audioLocked)
             {
@@ -304,7 +303,7 @@ namespace GravadorDeAudio.UI
                     title = "Dispositivos de áudio";
             }
             if (error == null && ValidateRestoreShortcut != null)
-                error = ValidateRestoreShortcut(KeyboardShortcuts.Get(bindings, "Restore"));
+                error = ValidateRestoreShortcut(KeyboardShortcuts.Get(bindings, KeyboardShortcuts.Restore));
             if (error != null)
             {
                 MessageBox.Show(this, error, title, MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -314,7 +313,7 @@ namespace GravadorDeAudio.UI
             config.Shortcuts = bindings;
             // Read before any option is changed, so the old and new guided-help state can be
             // compared below.
-            bool guidedWasEnabled = guidedEnabled.Checked;
+            bool guidedRequested = guidedEnabled.Checked;
             if (!audioLocked)
             {
                 deviceSettings.Apply();
@@ -342,8 +341,8 @@ namespace GravadorDeAudio.UI
             help.CancelPendingHint();
             // SetEnabled is used when the state changed. Otherwise only Save is called; SetEnabled
             // is assumed to persist the options itself.
-            if (help.Options.Enabled != guidedWasEnabled)
-                help.SetEnabled(guidedWasEnabled);
+            if (help.Options.Enabled != guidedRequested)
+                help.SetEnabled(guidedRequested);
             else
                 help.Save();
             config.Save();
