@@ -76,7 +76,7 @@ namespace GravadorDeAudio.UI {
    tbReverbLow.Value=Bound(effects.ReverbLowGainDb,-12,12); tbReverbMid.Value=Bound(effects.ReverbMidGainDb,-12,12); tbReverbHigh.Value=Bound(effects.ReverbHighGainDb,-12,12);
    // Clamping first keeps the NumericUpDown setters inside their Minimum and Maximum, which would
    // otherwise throw.
-   chkCompressor.Checked=effects.CompressorEnabled; numCompressorTarget.Value=(decimal)Bound(effects.CompressorTargetDb,-30,-12); numCompressorGain.Value=(decimal)Bound(effects.CompressorMaximumGainDb,0,24);
+   chkCompressor.Checked=effects.CompressorEnabled; numCompressorTarget.Value=Bound(effects.CompressorTargetDb,-30,-12); numCompressorGain.Value=Bound(effects.CompressorMaximumGainDb,0,24);
    UpdateAdvancedLabels();
   }
   /// <summary>

@@ -24,7 +24,7 @@ namespace GravadorDeAudio.UI
   public FormEfeitos(AudioEffects effects,int device,int rate,int channels,bool allowPreview):this(effects,device,rate,channels,allowPreview,""){}
   internal FormEfeitos(AudioEffects effects,Func<IEffectsPreview> factory,bool allowPreview){
    InitializeComponent(); this.effects=effects; InitializeAdvancedControls(); createPreview=factory; previewAllowed=allowPreview;
-   previewShortcut=KeyboardShortcuts.Get(null,"Preview"); KeyPreview=true;
+   previewShortcut=KeyboardShortcuts.Get(null,KeyboardShortcuts.Preview); KeyPreview=true;
 
    PopulatePresets();
    LoadValues();
@@ -113,7 +113,7 @@ namespace GravadorDeAudio.UI
    chkEqualizer.Checked=effects.EqualizerEnabled;
    // Clamped to 0 to 200 ms, the limits of numReverbPreDelay, because out-of-range values would
    // throw.
-   numReverbPreDelay.Value=(decimal)Math.Max(0,Math.Min(200,effects.ReverbPreDelayMilliseconds));
+   numReverbPreDelay.Value=Math.Max(0,Math.Min(200,effects.ReverbPreDelayMilliseconds));
    tbGrave.Value=Math.Max(-12,Math.Min(12,(int)effects.LowGainDb));
    tbMedio.Value=Math.Max(-12,Math.Min(12,(int)effects.MidGainDb));
    tbAgudo.Value=Math.Max(-12,Math.Min(12,(int)effects.HighGainDb));

@@ -333,8 +333,8 @@ namespace GravadorDeAudio.UI {
             trayManager.RequestSchedule += (s, e) => OpenSchedule();
             trayManager.RequestExit += (s, e) => ExitApplication();
 
-            globalHotkey = new GlobalHotkey(this, config.GetShortcut("Restore"));
-            trayManager.SetRestoreShortcut(config.GetShortcut("Restore").Describe());
+            globalHotkey = new GlobalHotkey(this, config.GetShortcut(KeyboardShortcuts.Restore));
+            trayManager.SetRestoreShortcut(config.GetShortcut(KeyboardShortcuts.Restore).Describe());
             // A hotkey that could not be registered is reported after Shown. The tray menu remains
             // another way to restore the window.
             if (!string.IsNullOrEmpty(globalHotkey.LastError)) {
@@ -543,12 +543,12 @@ namespace GravadorDeAudio.UI {
         }
 
         private void StopAndSaveRecording() {
-            StopRecordingAndSave(false);
+            StopAndSaveRecording(false);
         }
 
-        private void StopRecordingAndSave(bool unattended) {
+        private void StopAndSaveRecording(bool unattended) {
             if (engine.State == RecordingState.Stopped) return;
-            string sourceFile = engine.OutputFilePath;
+            string outputFile = engine.OutputFilePath;
             // The duration is updated before stopping, so the final time shown and stored matches
             // the length of the finalized file.
             engine.UpdateDuration();
@@ -579,12 +579,12 @@ namespace GravadorDeAudio.UI {
             lblStatus.ForeColor = Color.DarkGreen;
             pbVU.Value = 0;
             if (trayManager != null) trayManager.UpdateState(false, false, "Pronto");
-            lblDestinoInfo.Text = "Arquivo salvo: " + sourceFile;
+            lblDestinoInfo.Text = "Arquivo salvo: " + outputFile;
             btnGravar.Focus();
             if (stopError != null) {
                 lblStatus.Text = "Status: Falha ao finalizar";
                 lblStatus.ForeColor = Color.DarkRed;
-                lblDestinoInfo.Text = "Arquivo parcial preservado: " + sourceFile;
+                lblDestinoInfo.Text = "Arquivo parcial preservado: " + outputFile;
                 // Unattended stops report through a tray notification instead of a modal box that
                 // would block the scheduler.
                 if (!unattended) {
@@ -597,13 +597,13 @@ namespace GravadorDeAudio.UI {
                 return;
             }
             // Play is offered only if the file really exists after finalizing.
-            lastRecordedPath = File.Exists(sourceFile) ? sourceFile : null;
+            lastRecordedPath = File.Exists(outputFile) ? outputFile : null;
             lastRecordedDuration = engine.Duration;
             UpdatePlayButton();
             UpdatePlaybackDescriptions();
             if (btnTocar.Visible) btnTocar.Focus();
             if (speechController != null) speechController.Say(
-                "Gravação salva em " + sourceFile + ". Use Tocar ou Alt T para ouvir.", true);
+                "Gravação salva em " + outputFile + ". Use Tocar ou Alt T para ouvir.", true);
             UpdateScheduleControls();
         }
 
@@ -611,7 +611,7 @@ namespace GravadorDeAudio.UI {
             if (trayManager != null) trayManager.MinimizeToTray(true);
             if (speechController != null) speechController.Say(
                 "Gravador minimizado para a bandeja. Restaurar: " +
-                config.GetShortcut("Restore").Describe() + ".", true);
+                config.GetShortcut(KeyboardShortcuts.Restore).Describe() + ".", true);
         }
 
         private void OnBtnEfeitosClick(object sender, EventArgs e) {
@@ -619,7 +619,7 @@ namespace GravadorDeAudio.UI {
             // The effects window is told whether a microphone is in use. When stopped it is always
             // treated as in use, because the next recording may use it.
             bool microphone = engine.State == RecordingState.Stopped ||
-                engine.SourceType == 0 ||
+                engine.SourceType == AudioSourceType.Microphone ||
                 (engine.CaptureApplicationAudio &&
                  engine.ApplicationFallback == ApplicationAudioFallback.WaitForApplication);
             using (FormEfeitos fx = new FormEfeitos(engine.Effects,
@@ -627,7 +627,7 @@ namespace GravadorDeAudio.UI {
                 engine.State == RecordingState.Stopped ? config.SampleRate : engine.SampleRate,
                 engine.State == RecordingState.Stopped ? config.Channels : engine.Channels, microphone,
                 engine.State == RecordingState.Stopped ? config.MicrophoneEndpointId : engine.MicrophoneEndpointId)) {
-                fx.SetPreviewShortcut(config.GetShortcut("Preview"));
+                fx.SetPreviewShortcut(config.GetShortcut(KeyboardShortcuts.Preview));
                 fx.ConfigureAccessibility(helpController, speechController);
                 effectsWindow = fx;
                 try { fx.ShowDialog(this); }
@@ -735,14 +735,13 @@ namespace GravadorDeAudio.UI {
         /// disposed means there is nothing left to report to.
         /// </summary>
         private void OnRecordingFailed(Exception error) {
-            Action report = null;
             // The audio worker may invoke this event while the native window is being torn down.
             if (IsDisposed || Disposing || !IsHandleCreated) return;
             try {
                 // The report runs later on the UI thread. By then the recording may already have
                 // been stopped by the user or the scheduler, so the state is checked again before
                 // acting.
-                if (report == null) report = () => {
+                Action report = () => {
                     if (engine == null || engine.State == RecordingState.Stopped ||
                         IsDisposed || Disposing) return;
                     // A failed device ends an unattended occurrence too; the captured portion is saved.
@@ -777,24 +776,24 @@ namespace GravadorDeAudio.UI {
         }
 
         private void UpdateShortcutDescriptions() {
-            SetShortcutDescription(btnGravar, "Iniciar gravação", "Record",
+            SetShortcutDescription(btnGravar, "Iniciar gravação", KeyboardShortcuts.Record,
                 "Inicia ou para e finaliza a gravação no destino escolhido.");
             SetShortcutDescription(btnEfeitos, "Abrir EQ, reverb e compressor",
-                "Effects", "Ajusta os efeitos do microfone e a pré-escuta.");
+                KeyboardShortcuts.Effects, "Ajusta os efeitos do microfone e a pré-escuta.");
             SetShortcutDescription(btnConfiguracoes, "Configurações de áudio, fala, ajuda e atalhos",
-                "Settings", "Abre as guias de configurações, incluindo opções avançadas da lista de aplicativos. F2 controla a fala e F4 controla a ajuda.");
+                KeyboardShortcuts.Settings, "Abre as guias de configurações, incluindo opções avançadas da lista de aplicativos. F2 controla a fala e F4 controla a ajuda.");
             SetShortcutDescription(btnMinimizar, "Minimizar para a bandeja",
-                "Minimize", "Mantém a gravação ativa. Para restaurar: " +
-                config.GetShortcut("Restore").Describe() + ".");
+                KeyboardShortcuts.Minimize, "Mantém a gravação ativa. Para restaurar: " +
+                config.GetShortcut(KeyboardShortcuts.Restore).Describe() + ".");
             SetShortcutDescription(btnConsultarEstado, "Consultar estado, duração, nível e destino",
-                "Status", "Exibe os dados uma vez, sem anúncios contínuos de progresso.");
-            SetShortcutDescription(btnAgendar, "Lista de agendamentos", "Schedule",
+                KeyboardShortcuts.Status, "Exibe os dados uma vez, sem anúncios contínuos de progresso.");
+            SetShortcutDescription(btnAgendar, "Lista de agendamentos", KeyboardShortcuts.Schedule,
                 "Cria e gerencia várias agendas, únicas ou semanais, cada uma com suas opções de áudio. Mantenha o gravador aberto; ele pode ficar na bandeja.");
             pbVU.AccessibleName = "Nível de áudio de entrada. Consultar estado: " +
-                config.GetShortcut("Status").Describe();
+                config.GetShortcut(KeyboardShortcuts.Status).Describe();
             UpdatePlaybackDescriptions();
             if (trayManager != null) trayManager.SetRestoreShortcut(
-                config.GetShortcut("Restore").Describe());
+                config.GetShortcut(KeyboardShortcuts.Restore).Describe());
         }
 
         private void SetShortcutDescription(Control target, string title, string action, string hint) {
@@ -808,8 +807,8 @@ namespace GravadorDeAudio.UI {
             // Restore belongs to the global hotkey, and Preview is handled inside the effects
             // window, so neither is matched here.
             foreach (string candidate in KeyboardShortcuts.Actions) {
-                if (candidate != "Restore" &&
-                        candidate != "Preview" &&
+                if (candidate != KeyboardShortcuts.Restore &&
+                        candidate != KeyboardShortcuts.Preview &&
                         config.GetShortcut(candidate).Matches(e.KeyData)) {
                     action = candidate;
                     break;
@@ -820,17 +819,17 @@ namespace GravadorDeAudio.UI {
             // example typing into a text box.
             e.Handled = e.SuppressKeyPress = true;
             switch (action) {
-                case "Record":
+                case KeyboardShortcuts.Record:
                     if (engine.State == RecordingState.Stopped) StartNewRecording();
                     else StopAndSaveRecording();
                     break;
-                case "Stop": StopCurrentOperation(); break;
-                case "Pause": if (btnPausar.Enabled) TogglePauseResume(); break;
-                case "Effects": OnBtnEfeitosClick(null, null); break;
-                case "Settings": OpenSettings(); break;
-                case "Minimize": if (btnMinimizar.Enabled) OnBtnMinimizarClick(null, null); break;
-                case "Status": ShowRecordingStatus(); break;
-                case "Schedule": OpenSchedule(); break;
+                case KeyboardShortcuts.Stop: StopCurrentOperation(); break;
+                case KeyboardShortcuts.Pause: if (btnPausar.Enabled) TogglePauseResume(); break;
+                case KeyboardShortcuts.Effects: OnBtnEfeitosClick(null, null); break;
+                case KeyboardShortcuts.Settings: OpenSettings(); break;
+                case KeyboardShortcuts.Minimize: if (btnMinimizar.Enabled) OnBtnMinimizarClick(null, null); break;
+                case KeyboardShortcuts.Status: ShowRecordingStatus(); break;
+                case KeyboardShortcuts.Schedule: OpenSchedule(); break;
             }
         }
 
@@ -906,7 +905,7 @@ namespace GravadorDeAudio.UI {
         private RadioButton rbWav;
         private RadioButton rbMp3;
         private GroupBox gbDestino;
-        private Label lblDestino;
+        private Label lblNomeArquivo;
         private Label lblPastaDestino;
         private TextBox txtPastaDestino;
         private TextBox txtNomeArquivo;
@@ -945,7 +944,7 @@ namespace GravadorDeAudio.UI {
             this.rbWav = new RadioButton();
             this.rbMp3 = new RadioButton();
             this.gbDestino = new GroupBox();
-            this.lblDestino = new Label();
+            this.lblNomeArquivo = new Label();
             this.lblPastaDestino = new Label();
             this.txtPastaDestino = new TextBox();
             this.txtNomeArquivo = new TextBox();
@@ -1118,10 +1117,10 @@ namespace GravadorDeAudio.UI {
             this.txtPastaDestino.AccessibleName = "Pasta onde salvar as gravações";
             this.txtPastaDestino.TabIndex = 1;
 
-            this.lblDestino.Location = new Point(16, 60);
-            this.lblDestino.Size = new Size(112, 24);
-            this.lblDestino.Text = "&Nome do arquivo:";
-            this.lblDestino.TabIndex = 3;
+            this.lblNomeArquivo.Location = new Point(16, 60);
+            this.lblNomeArquivo.Size = new Size(112, 24);
+            this.lblNomeArquivo.Text = "&Nome do arquivo:";
+            this.lblNomeArquivo.TabIndex = 3;
 
             this.txtNomeArquivo.Location = new Point(132, 58);
             this.txtNomeArquivo.Size = new Size(440, 24);
@@ -1144,7 +1143,7 @@ namespace GravadorDeAudio.UI {
 
             this.gbDestino.Controls.Add(this.lblPastaDestino);
             this.gbDestino.Controls.Add(this.txtPastaDestino);
-            this.gbDestino.Controls.Add(this.lblDestino);
+            this.gbDestino.Controls.Add(this.lblNomeArquivo);
             this.gbDestino.Controls.Add(this.txtNomeArquivo);
             this.gbDestino.Controls.Add(this.btnProcurarPasta);
             this.gbDestino.Controls.Add(this.lblDestinoInfo);
@@ -1403,8 +1402,8 @@ namespace GravadorDeAudio.UI {
             btnTocar.AccessibleName="Tocar a última gravação. Alt T";
             btnTocar.AccessibleDescription="Reproduz o arquivo WAV ou MP3 que acabou de ser salvo, com os efeitos gravados. Pausar e Parar também controlam a reprodução.";
             if(helpController!=null) helpController.SetHint(btnTocar,"Toca a última gravação salva. Atalho Alt T. Durante a reprodução, use os mesmos botões e atalhos de Pausar e Parar.");
-            SetShortcutDescription(btnParar,playbackActive?"Parar reprodução":"Parar e finalizar gravação","Stop","Para a reprodução ou finaliza a gravação, conforme a operação em andamento.");
-            SetShortcutDescription(btnPausar,playbackActive?"Pausar ou retomar reprodução":"Pausar ou retomar gravação","Pause","Pausa ou retoma a reprodução ou a gravação, conforme a operação em andamento.");
+            SetShortcutDescription(btnParar,playbackActive?"Parar reprodução":"Parar e finalizar gravação",KeyboardShortcuts.Stop,"Para a reprodução ou finaliza a gravação, conforme a operação em andamento.");
+            SetShortcutDescription(btnPausar,playbackActive?"Pausar ou retomar reprodução":"Pausar ou retomar gravação",KeyboardShortcuts.Pause,"Pausa ou retoma a reprodução ou a gravação, conforme a operação em andamento.");
         }
         private bool applyingConfig;
         private ApplicationSelectionControl applicationPicker;
@@ -1468,9 +1467,8 @@ namespace GravadorDeAudio.UI {
             if (scheduledRecordingRunning && manualProfileBeforeSchedule!=null) {
                 return manualProfileBeforeSchedule.Copy();
             }
-            RecordingProfile current=RecordingProfile.Capture(
+            return RecordingProfile.Capture(
                 config,engine.Effects,txtPastaDestino.Text.Trim(),txtNomeArquivo.Text.Trim());
-            return current;
         }
 
         private void OpenSchedule() {
@@ -1546,10 +1544,10 @@ namespace GravadorDeAudio.UI {
                 }
                 if(action.Command==ScheduleCommand.Stop) {
                     scheduledStopReason="Ocorrência concluída no horário programado; arquivo finalizado.";
-                    // The reason is set before stopping, because StopRecordingAndSave reports
+                    // The reason is set before stopping, because StopAndSaveRecording reports
                     // scheduledStopReason as the occurrence result. If the reason is null, the
                     // stop is reported as a manual interruption.
-                    StopRecordingAndSave(true);
+                    StopAndSaveRecording(true);
                 } else if(action.Command==ScheduleCommand.Missed) NotifySchedule(action.Message);
                 RefreshSchedulePower(); UpdateScheduleControls(); UpdateSchedulePresentation();
             } catch(Exception ex) { FailScheduledRecording(ex.Message); }
@@ -1566,7 +1564,7 @@ namespace GravadorDeAudio.UI {
         private void FailScheduledRecording(string message) {
             scheduledStopReason="Falha na ocorrência: "+message;
             if(scheduledRecordingRunning && engine.State!=RecordingState.Stopped)
-                StopRecordingAndSave(true);
+                StopAndSaveRecording(true);
             else ScheduledRecordingStopped(scheduledStopReason);
             lblStatus.Text="Status: Falha na gravação agendada"; lblStatus.ForeColor=Color.DarkRed;
             NotifySchedule(message); UpdateScheduleControls(); UpdateSchedulePresentation();

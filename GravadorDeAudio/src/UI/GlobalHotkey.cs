@@ -34,7 +34,7 @@ namespace GravadorDeAudio.UI
         public string LastError { get; private set; }
 
         public GlobalHotkey(Form form)
-            : this(form, KeyboardShortcuts.Get(null, "Restore"))
+            : this(form, KeyboardShortcuts.Get(null, KeyboardShortcuts.Restore))
         {
         }
 

@@ -38,7 +38,7 @@ namespace GravadorDeAudio.UI
                 var row = new Row { Action = action, Key = new ComboBox { Name = "key" + action, AccessibleName = title + ": tecla", DropDownStyle = ComboBoxStyle.DropDownList, Width = 130 } };
                 row.Key.Items.Add(new KeyChoice { Code = 0, Name = "Sem atalho" });
                 for (Keys key = Keys.A; key <= Keys.Z; key++) row.Key.Items.Add(new KeyChoice { Code = (int)key, Name = key.ToString() });
-                for (Keys key = Keys.D0; key <= Keys.D9; key++) row.Key.Items.Add(new KeyChoice { Code = (int)key, Name = ((int)(key - Keys.D0)).ToString() });
+                for (Keys key = Keys.D0; key <= Keys.D9; key++) row.Key.Items.Add(new KeyChoice { Code = (int)key, Name = (key - Keys.D0).ToString() });
                 for (Keys key = Keys.F1; key <= Keys.F24; key++) row.Key.Items.Add(new KeyChoice { Code = (int)key, Name = key.ToString() });
                 foreach (KeyChoice choice in row.Key.Items)
                     if (choice.Code == binding.KeyCode) row.Key.SelectedItem = choice;
