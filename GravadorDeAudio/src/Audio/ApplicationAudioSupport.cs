@@ -231,7 +231,7 @@ namespace GravadorDeAudio.Audio
             rate = sampleRate; channels = channelCount; fallback = behavior;
             catalog = applications; tree = processTree; openApplication = app; openSystem = pc;
             clock = recordingClock; scheduler = background;
-            foreach (var source in AudioSourceSelection.CopyTargets(selected, null)) slots.Add(new Slot { Saved = source, Audio = new ApplicationAudioTimeline(rate, channels) });
+            foreach (var target in AudioSourceSelection.CopyTargets(selected, null)) slots.Add(new Slot { Saved = target, Audio = new ApplicationAudioTimeline(rate, channels) });
             pcSlot = new Slot { Audio = new ApplicationAudioTimeline(rate, channels) };
         }
 
@@ -394,11 +394,11 @@ namespace GravadorDeAudio.Audio
         private void PumpSafely() { try { Render(Math.Max(0, clock.Frames - rate / 10)); } catch (Exception error) { ReportFailure(error); } }
         private byte[] Mix(int frames)
         {
-            var sampleSize = channels * 2;
+            var frameSize = channels * 2;
             var buffers = new byte[slots.Count][];
             for (var i = 0; i < slots.Count; i++) buffers[i] = slots[i].Audio.Read(frames);
             var pc = pcSlot.Audio.Read(frames);
-            var output = new byte[frames * sampleSize];
+            var output = new byte[frames * frameSize];
             // Dividing by the square root of the source count keeps several sources near the level
             // of one; four sources each get half gain.
             var factor = 1 / Math.Sqrt(slots.Count);
@@ -409,7 +409,7 @@ namespace GravadorDeAudio.Audio
                 foreach (var period in pcPeriods) if (absolute >= period.From && absolute < period.Until) { fallbackAudio = true; break; }
                 for (var channel = 0; channel < channels; channel++)
                 {
-                    var offset = frame * sampleSize + channel * 2;
+                    var offset = frame * frameSize + channel * 2;
                     int sample;
                     if (fallbackAudio) sample = BitConverter.ToInt16(pc, offset);
                     else

@@ -153,12 +153,12 @@ namespace GravadorDeAudio.Audio
                 // Asks the driver for the size in bytes of the endpoint identifier string; any
                 // nonzero result leaves the identifier empty.
                 if (NativeMethods.waveInMessage(new IntPtr(deviceId), 2066u, idLength, IntPtr.Zero) != 0) return "";
-                long characters = Marshal.ReadIntPtr(idLength).ToInt64();
+                long size = Marshal.ReadIntPtr(idLength).ToInt64();
                 // Sizes below 2 bytes cannot hold even a terminator, and the upper bound caps the
                 // allocation.
-                if (characters < 2 || characters > 65536) return "";
-                id = Marshal.AllocHGlobal(checked((int)characters));
-                if (NativeMethods.waveInMessage(new IntPtr(deviceId), 2065u, id, new IntPtr(characters)) != 0) return "";
+                if (size < 2 || size > 65536) return "";
+                id = Marshal.AllocHGlobal(checked((int)size));
+                if (NativeMethods.waveInMessage(new IntPtr(deviceId), 2065u, id, new IntPtr(size)) != 0) return "";
                 return Marshal.PtrToStringUni(id) ?? "";
             }
             finally

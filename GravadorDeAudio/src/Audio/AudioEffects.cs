@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 
 namespace GravadorDeAudio.Audio {
   /// <summary>
@@ -22,10 +21,10 @@ namespace GravadorDeAudio.Audio {
     /// </summary>
     private float lastLowDb=999f,lastMidDb=999f,lastHighDb=999f,lastWetLow=999f,lastWetMid=999f,lastWetHigh=999f;
     internal AudioEffectParameters CaptureParameters() {
-      bool taken=false; try { Monitor.Enter(parameterLock,ref taken); return parameters; } finally { if(taken) Monitor.Exit(parameterLock); }
+      lock(parameterLock) return parameters;
     }
     internal void ApplyParameters(AudioEffectParameters value) {
-      bool taken=false; try { Monitor.Enter(parameterLock,ref taken); parameters=value; } finally { if(taken) Monitor.Exit(parameterLock); }
+      lock(parameterLock) parameters=value;
     }
     public float LowGainDb { get { lock(parameterLock) return parameters.LowGainDb; } set { lock(parameterLock) parameters.LowGainDb=value; } }
     public float MidGainDb { get { lock(parameterLock) return parameters.MidGainDb; } set { lock(parameterLock) parameters.MidGainDb=value; } }
@@ -136,9 +135,7 @@ namespace GravadorDeAudio.Audio {
     /// </summary>
     private static void Write(byte[] bytes,int at,float sample){int v=(int)(Math.Max(-1f,Math.Min(1f,sample))*32767f);bytes[at]=(byte)v;bytes[at+1]=(byte)(v>>8);}
     public void Reset(){
-      bool taken=false;
-      try{
-        Monitor.Enter(parameterLock,ref taken);
+      lock(parameterLock){
         // Everything returns to defaults except the two enable switches.
         AudioEffectParameters values=AudioEffectParameters.Defaults;
         values.EqualizerEnabled=parameters.EqualizerEnabled;
@@ -147,7 +144,7 @@ namespace GravadorDeAudio.Audio {
         // touched from here.
         values.ResetVersion=parameters.ResetVersion+1;
         parameters=values;
-      }finally{if(taken)Monitor.Exit(parameterLock);}
+      }
     }
   }
   internal class BiquadFilter {
@@ -160,14 +157,14 @@ namespace GravadorDeAudio.Audio {
         float cosOmega = (float)Math.Cos(omega);
 float alpha = (float)(Math.Sqrt(a) / q);
 
-        float tmp0 = a * ((a + 1) - (a - 1) * cosOmega + alpha * (float)Math.Sin(omega));
-        float tmp1 = 2 * a * ((a - 1) - (a + 1) * cosOmega);
-        float tmp2 = a * ((a + 1) - (a - 1) * cosOmega - alpha * (float)Math.Sin(omega));
-        float tmp3 = (a + 1) + (a - 1) * cosOmega + alpha * (float)Math.Sin(omega);
-        float tmp4 = -2 * ((a - 1) + (a + 1) * cosOmega);
-        float tmp5 = (a + 1) + (a - 1) * cosOmega - alpha * (float)Math.Sin(omega);
+        float numerator0 = a * ((a + 1) - (a - 1) * cosOmega + alpha * (float)Math.Sin(omega));
+        float numerator1 = 2 * a * ((a - 1) - (a + 1) * cosOmega);
+        float numerator2 = a * ((a + 1) - (a - 1) * cosOmega - alpha * (float)Math.Sin(omega));
+        float denominator0 = (a + 1) + (a - 1) * cosOmega + alpha * (float)Math.Sin(omega);
+        float denominator1 = -2 * ((a - 1) + (a + 1) * cosOmega);
+        float denominator2 = (a + 1) + (a - 1) * cosOmega - alpha * (float)Math.Sin(omega);
 
-        a0 = tmp0 / tmp3; a1 = tmp1 / tmp3; a2 = tmp2 / tmp3; b1 = tmp4 / tmp3; b2 = tmp5 / tmp3;
+        a0 = numerator0 / denominator0; a1 = numerator1 / denominator0; a2 = numerator2 / denominator0; b1 = denominator1 / denominator0; b2 = denominator2 / denominator0;
     }
     public void SetHighShelf(float sampleRate, float cutoffFreq, float q, float gainDb) {
         // a is the square root of the linear gain: +6 dB gives a ≈ 1.41.
@@ -176,14 +173,14 @@ float alpha = (float)(Math.Sqrt(a) / q);
         float cosOmega = (float)Math.Cos(omega);
 float alpha = (float)(Math.Sqrt(a) / q);
 
-        float tmp0 = a * ((a + 1) + (a - 1) * cosOmega + alpha * (float)Math.Sin(omega));
-        float tmp1 = -2 * a * ((a - 1) + (a + 1) * cosOmega);
-        float tmp2 = a * ((a + 1) + (a - 1) * cosOmega - alpha * (float)Math.Sin(omega));
-        float tmp3 = (a + 1) - (a - 1) * cosOmega + alpha * (float)Math.Sin(omega);
-        float tmp4 = 2 * ((a - 1) - (a + 1) * cosOmega);
-        float tmp5 = (a + 1) - (a - 1) * cosOmega - alpha * (float)Math.Sin(omega);
+        float numerator0 = a * ((a + 1) + (a - 1) * cosOmega + alpha * (float)Math.Sin(omega));
+        float numerator1 = -2 * a * ((a - 1) + (a + 1) * cosOmega);
+        float numerator2 = a * ((a + 1) + (a - 1) * cosOmega - alpha * (float)Math.Sin(omega));
+        float denominator0 = (a + 1) - (a - 1) * cosOmega + alpha * (float)Math.Sin(omega);
+        float denominator1 = 2 * ((a - 1) - (a + 1) * cosOmega);
+        float denominator2 = (a + 1) - (a - 1) * cosOmega - alpha * (float)Math.Sin(omega);
 
-        a0 = tmp0 / tmp3; a1 = tmp1 / tmp3; a2 = tmp2 / tmp3; b1 = tmp4 / tmp3; b2 = tmp5 / tmp3;
+        a0 = numerator0 / denominator0; a1 = numerator1 / denominator0; a2 = numerator2 / denominator0; b1 = denominator1 / denominator0; b2 = denominator2 / denominator0;
     }
     public void SetPeaking(float sampleRate, float centerFreq, float q, float gainDb) {
         // At 0 dB a is 1, so numerator and denominator terms match and the filter passes the
@@ -193,14 +190,14 @@ float alpha = (float)(Math.Sqrt(a) / q);
         float alpha = (float)(Math.Sin(omega) / (2.0 * q));
         float cosOmega = (float)Math.Cos(omega);
 
-        float tmp0 = 1 + alpha * a;
-        float tmp1 = -2 * cosOmega;
-        float tmp2 = 1 - alpha * a;
-        float tmp3 = 1 + alpha / a;
-        float tmp4 = -2 * cosOmega;
-        float tmp5 = 1 - alpha / a;
+        float numerator0 = 1 + alpha * a;
+        float numerator1 = -2 * cosOmega;
+        float numerator2 = 1 - alpha * a;
+        float denominator0 = 1 + alpha / a;
+        float denominator1 = -2 * cosOmega;
+        float denominator2 = 1 - alpha / a;
 
-        a0 = tmp0 / tmp3; a1 = tmp1 / tmp3; a2 = tmp2 / tmp3; b1 = tmp4 / tmp3; b2 = tmp5 / tmp3;
+        a0 = numerator0 / denominator0; a1 = numerator1 / denominator0; a2 = numerator2 / denominator0; b1 = denominator1 / denominator0; b2 = denominator2 / denominator0;
     }
     /// <summary>
     /// Only the history is reset. Coefficients are kept.

@@ -78,22 +78,22 @@ namespace GravadorDeAudio.Audio
         {
             if (State != RecordingState.Stopped) throw new InvalidOperationException("Já existe uma gravação em andamento.");
             int source = (int)SourceType;
-            bool pc = source == 1 || source == 2;
+            bool pc = SourceType == AudioSourceType.SystemOutput || SourceType == AudioSourceType.MicrophoneAndSystemOutput;
             rate = SampleRate;
             alignment = Channels * 2;
             failed = 0;
             framesWritten = 0;
             Duration = TimeSpan.Zero;
-            int index = 0;
+            int sourceCount = 0;
             try
             {
                 if (AudioSourceSelection.UsesMicrophone(source))
                 {
                     microphoneEffects = new MicrophoneEffectsProcessor(rate, Channels, Effects.CaptureParameters());
-                    Input(InputDevice(MicrophoneEndpointId, SelectedMicrophoneId), index++, true);
+                    Input(InputDevice(MicrophoneEndpointId, SelectedMicrophoneId), sourceCount++, true);
                 }
                 if (pc)
-                    Capture(new WasapiLoopbackRecorder(SystemAudioDeviceId, rate, Channels), index++);
+                    Capture(new WasapiLoopbackRecorder(SystemAudioDeviceId, rate, Channels), sourceCount++);
                 if (AudioSourceSelection.UsesApplications(source))
                 {
                     string system = SystemAudioDeviceId;
@@ -102,11 +102,11 @@ namespace GravadorDeAudio.Audio
                         ApplicationFallback, new ApplicationAudioCatalog(),
                         target => new WasapiLoopbackRecorder(target.ProcessId, sampleRate, channels),
                         () => new WasapiLoopbackRecorder(system, sampleRate, channels));
-                    Capture(applications, index++);
+                    Capture(applications, sourceCount++);
                 }
                 if (pc && LineInDeviceId >= 0)
-                    Input(InputDevice(LineInEndpointId, LineInDeviceId), index++, false);
-                mixer = new PcmMixer(rate, Channels, index);
+                    Input(InputDevice(LineInEndpointId, LineInDeviceId), sourceCount++, false);
+                mixer = new PcmMixer(rate, Channels, sourceCount);
                 writer = FormatType == AudioFormatType.MP3
                     ? (IAudioRecordingWriter)new Mp3Writer(path, rate, Channels, Mp3BitrateKbps)
                     : new WaveFileWriter(path, rate, Channels);

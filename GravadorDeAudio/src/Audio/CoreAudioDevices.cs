@@ -49,13 +49,13 @@ namespace GravadorDeAudio.Audio {
         uint count; Check(list.GetCount(out count));
         // Each device is released in its own finally, so an error partway through leaks nothing.
         // The exception still discards the partial list.
-        for(uint i=0;i<count;i++){ NativeWasapi.IMMDevice device=null; try{ Check(list.Item(i,out raw)); device=(NativeWasapi.IMMDevice)FromPointer(raw); string id=Id(device); result.Add(new PlaybackDevice { ID=id, Name=Name(device,dataFlow==NativeWasapi.EDataFlowRender?"Saída de áudio":"Entrada de áudio") }); } finally{ Release(device); } }
+        for(uint i=0;i<count;i++){ NativeWasapi.IMMDevice device=null; try{ Check(list.Item(i,out raw)); device=(NativeWasapi.IMMDevice)FromPointer(raw); result.Add(new PlaybackDevice { ID=Id(device), Name=Name(device,dataFlow==NativeWasapi.eRender?"Saída de áudio":"Entrada de áudio") }); } finally{ Release(device); } }
         return result;
       } finally { Release(list); Release(enumerator); if(initialized) NativeWasapi.CoUninitialize(); }
     }
     public static string DefaultId(int dataFlow) {
       bool initialized=false; NativeWasapi.IMMDeviceEnumerator enumerator=null; NativeWasapi.IMMDevice device=null;
-      try{ enumerator=Open(out initialized); IntPtr raw; Check(enumerator.GetDefaultAudioEndpoint(dataFlow,NativeWasapi.ERole_Console,out raw)); device=(NativeWasapi.IMMDevice)FromPointer(raw); return Id(device); }
+      try{ enumerator=Open(out initialized); IntPtr raw; Check(enumerator.GetDefaultAudioEndpoint(dataFlow,NativeWasapi.eConsole,out raw)); device=(NativeWasapi.IMMDevice)FromPointer(raw); return Id(device); }
       finally{ Release(device); Release(enumerator); if(initialized) NativeWasapi.CoUninitialize(); }
     }
   }

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
-using GravadorDeAudio.Audio;
 
 namespace GravadorDeAudio.Audio
 {
@@ -134,21 +133,21 @@ namespace GravadorDeAudio.Audio
                 // FinalizeWriting then runs once with every queued block written.
                 foreach (byte[] bytes in queue.GetConsumingEnumerable())
                 {
-                    IMFMediaBuffer imageBuffer = null;
+                    IMFMediaBuffer mediaBuffer = null;
                     IMFSample sample = null;
                     try
                     {
-                        MediaFoundationNative.Check(MediaFoundationNative.MFCreateMemoryBuffer(bytes.Length, out imageBuffer));
+                        MediaFoundationNative.Check(MediaFoundationNative.MFCreateMemoryBuffer(bytes.Length, out mediaBuffer));
                         IntPtr pointer;
                         int maximum, current;
                         // Lock, copy, Unlock, then SetCurrentLength: the buffer length must be set
                         // after the data is in place or the sample is treated as empty.
-                        MediaFoundationNative.Check(imageBuffer.Lock(out pointer, out maximum, out current));
+                        MediaFoundationNative.Check(mediaBuffer.Lock(out pointer, out maximum, out current));
                         try { Marshal.Copy(bytes, 0, pointer, bytes.Length); }
-                        finally { MediaFoundationNative.Check(imageBuffer.Unlock()); }
-                        MediaFoundationNative.Check(imageBuffer.SetCurrentLength(bytes.Length));
+                        finally { MediaFoundationNative.Check(mediaBuffer.Unlock()); }
+                        MediaFoundationNative.Check(mediaBuffer.SetCurrentLength(bytes.Length));
                         MediaFoundationNative.Check(MediaFoundationNative.MFCreateSample(out sample));
-                        MediaFoundationNative.Check(sample.AddBuffer(imageBuffer));
+                        MediaFoundationNative.Check(sample.AddBuffer(mediaBuffer));
                         // Times are in 100-ns units and are computed from the running frame total
                         // rather than added per block, so rounding never accumulates; 44100 frames
                         // at 44100 Hz end exactly at 10,000,000.
@@ -161,7 +160,7 @@ namespace GravadorDeAudio.Audio
                         MediaFoundationNative.Check(sample.SetSampleDuration(end - start));
                         MediaFoundationNative.Check(writer.WriteSample(stream, sample));
                     }
-                    finally { MediaFoundationNative.Release(sample); MediaFoundationNative.Release(imageBuffer); }
+                    finally { MediaFoundationNative.Release(sample); MediaFoundationNative.Release(mediaBuffer); }
                 }
                 MediaFoundationNative.Check(writer.FinalizeWriting());
             }

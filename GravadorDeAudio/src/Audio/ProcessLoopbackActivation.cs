@@ -16,7 +16,7 @@ namespace GravadorDeAudio.Audio
         /// <summary>
         /// Layout passed to Windows as a blob; field order and sizes must stay as they are.
         /// </summary>
-        internal struct ActivationParameters
+        internal struct AUDIOCLIENT_ACTIVATION_PARAMS
         {
             internal int Type;
             internal uint ProcessId;
@@ -26,18 +26,17 @@ namespace GravadorDeAudio.Audio
         internal static WasapiLoopbackRecorder.NativeWasapi.IAudioClient Activate(int processId)
         {
             if (!ProcessAudioSupport.IsSupported) throw new NotSupportedException("Este Windows não oferece captura isolada por aplicativo.");
-            Completion completion = new Completion(processId);
-            return completion.Open();
+            return new Completion(processId).Open();
         }
 
         [ComVisible(true), ClassInterface(ClassInterfaceType.None)]
-        public sealed class Completion : ICompletion, IAgileObject, ICustomQueryInterface
+        public sealed class Completion : IActivateAudioInterfaceCompletionHandler, IAgileObject, ICustomQueryInterface
         {
             private static readonly Guid MarshalId = new Guid("00000003-0000-0000-C000-000000000046");
             private readonly object sync = new object();
             private readonly ManualResetEvent done = new ManualResetEvent(false);
             private IntPtr blob, variant, marshaler, activated;
-            private IActivationOperation operation;
+            private IActivateAudioInterfaceAsyncOperation operation;
             private Exception error;
             private bool abandoned, closed;
 
@@ -47,7 +46,7 @@ namespace GravadorDeAudio.Audio
                 {
                     // checked so a negative process id throws instead of wrapping to a large
                     // unsigned value.
-                    ActivationParameters value = new ActivationParameters { Type = 1, ProcessId = checked((uint)processId), Mode = 0 };
+                    AUDIOCLIENT_ACTIVATION_PARAMS value = new AUDIOCLIENT_ACTIVATION_PARAMS { Type = 1, ProcessId = checked((uint)processId), Mode = 0 };
                     blob = Marshal.AllocHGlobal(Marshal.SizeOf(value));
                     Marshal.StructureToPtr(value, blob, false);
                     IntPtr self = Marshal.GetIUnknownForObject(this);
@@ -80,12 +79,12 @@ namespace GravadorDeAudio.Audio
                     WasapiLoopbackRecorder.NativeWasapi.PROPVARIANT value = new WasapiLoopbackRecorder.NativeWasapi.PROPVARIANT
                     {
                         type = 65,
-                        blob = new WasapiLoopbackRecorder.NativeWasapi.BLOB { count = (uint)Marshal.SizeOf(typeof(ActivationParameters)), data = blob }
+                        blob = new WasapiLoopbackRecorder.NativeWasapi.BLOB { count = (uint)Marshal.SizeOf(typeof(AUDIOCLIENT_ACTIVATION_PARAMS)), data = blob }
                     };
                     variant = Marshal.AllocHGlobal(Marshal.SizeOf(value));
                     Marshal.StructureToPtr(value, variant, false);
                     Guid iid = WasapiLoopbackRecorder.NativeWasapi.IID_IAudioClient;
-                    completion = Marshal.GetComInterfaceForObject(this, typeof(ICompletion));
+                    completion = Marshal.GetComInterfaceForObject(this, typeof(IActivateAudioInterfaceCompletionHandler));
                     int hr = ActivateAudioInterfaceAsync(DevicePath, ref iid, variant, completion, out operation);
                     // Cleanup runs before the throw so the blob and variant are freed even though
                     // the callback will never come.
@@ -115,7 +114,7 @@ namespace GravadorDeAudio.Audio
                 finally { Marshal.Release(result); }
             }
 
-            public int ActivateCompleted(IActivationOperation result)
+            public int ActivateCompleted(IActivateAudioInterfaceAsyncOperation result)
             {
                 IntPtr value = IntPtr.Zero; Exception failure = null;
                 try
@@ -142,7 +141,7 @@ namespace GravadorDeAudio.Audio
 
             private void Cleanup()
             {
-                IntPtr b, v, m, a; IActivationOperation op;
+                IntPtr b, v, m, a; IActivateAudioInterfaceAsyncOperation op;
                 // Fields are swapped out under the lock and released outside it, so Cleanup runs
                 // at most once whichever thread calls it first.
                 lock (sync) { if (closed) return; closed = true; b = blob; blob = IntPtr.Zero; v = variant; variant = IntPtr.Zero; m = marshaler; marshaler = IntPtr.Zero; a = activated; activated = IntPtr.Zero; op = operation; operation = null; }
@@ -156,14 +155,14 @@ namespace GravadorDeAudio.Audio
         }
 
         [InterfaceType(ComInterfaceType.InterfaceIsIUnknown), Guid("41D949AB-9862-444A-80F6-C261334DA5EB"), ComVisible(true)]
-        public interface ICompletion
+        public interface IActivateAudioInterfaceCompletionHandler
         {
             [PreserveSig]
-            int ActivateCompleted([MarshalAs(UnmanagedType.Interface)] IActivationOperation operation);
+            int ActivateCompleted([MarshalAs(UnmanagedType.Interface)] IActivateAudioInterfaceAsyncOperation operation);
         }
 
         [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown), Guid("72A22D78-CDE4-431D-B8CC-843A71199B6D")]
-        public interface IActivationOperation
+        public interface IActivateAudioInterfaceAsyncOperation
         {
             [PreserveSig]
             int GetActivateResult(out int result, out IntPtr audioInterface);
@@ -171,7 +170,7 @@ namespace GravadorDeAudio.Audio
 
         [DllImport("Mmdevapi.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
         private static extern int ActivateAudioInterfaceAsync(string device, ref Guid iid, IntPtr parameters, IntPtr callback,
-            [MarshalAs(UnmanagedType.Interface)] out IActivationOperation operation);
+            [MarshalAs(UnmanagedType.Interface)] out IActivateAudioInterfaceAsyncOperation operation);
         [DllImport("ole32.dll")]
         private static extern int CoCreateFreeThreadedMarshaler(IntPtr outer, out IntPtr marshaler);
     }

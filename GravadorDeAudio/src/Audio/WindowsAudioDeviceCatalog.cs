@@ -7,6 +7,6 @@ namespace GravadorDeAudio.Audio
     {
         public IEnumerable<AudioDevice> GetInputs() { return WaveInRecorder.GetDevices(); }
 
-        public List<PlaybackDevice> GetOutputs() { return CoreAudioDevices.Enumerate(WasapiLoopbackRecorder.NativeWasapi.EDataFlowRender); }
+        public List<PlaybackDevice> GetOutputs() { return CoreAudioDevices.Enumerate(WasapiLoopbackRecorder.NativeWasapi.eRender); }
     }
 }
