@@ -17,7 +17,7 @@ using Xunit;
 /// (COREAUDIO_OUTPUT_n, COREAUDIO_PROCESS_pid, WINMM_INPUT_n); the recordings are read back and
 /// their content told apart by frequency.
 /// </summary>
-public class CoreAudioJobsTests : IDisposable {
+public class CoreAudioTests : IDisposable {
   const string Speakers = "Alto-falantes (Placa de som)", Headphones = "Fones de ouvido (Dispositivo de Áudio USB)";
 
   readonly MessageBoxes boxes = new MessageBoxes();
@@ -27,7 +27,7 @@ public class CoreAudioJobsTests : IDisposable {
   readonly List<Process> programs = new List<Process>();
   FormMain form;
 
-  public CoreAudioJobsTests() { Directory.CreateDirectory(folder); }
+  public CoreAudioTests() { Directory.CreateDirectory(folder); }
 
   public void Dispose() {
     boxes.Answer = DialogResult.Yes;

@@ -10,12 +10,12 @@ using GravadorDeAudio.UI;
 using Xunit;
 
 /// <summary>
-/// The MP3 jobs (issue 7) through FormMain and AudioEngine as the program joins them: the
+/// MP3 recording and playback through FormMain and AudioEngine as the program joins them: the
 /// microphone is winmm's stand-in, which hears the file named by WINMM_INPUT_0; the encoder is
 /// Media Foundation's stand-in, which hands on to LAME. Files are read back by parsing their MP3
 /// frame headers and decoding them with libmpg123, a decoder independent of LAME.
 /// </summary>
-public class Mp3JobsTests : IDisposable {
+public class Mp3Tests : IDisposable {
   readonly MessageBoxes boxes = new MessageBoxes();
   readonly string folder = Path.Combine(Ui.Home, "mp3-" + Guid.NewGuid().ToString("N"));
   readonly AudioEngine engine = new AudioEngine();

@@ -89,8 +89,8 @@ sealed class MessageBoxes : IDisposable {
   public MessageBoxes() {
     timer.Tick += delegate {
       foreach (Form box in Application.OpenForms.Cast<Form>().Where(form => form.GetType().Name == "MessageBoxForm" && form.Visible).ToArray()) {
-        var text = box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-        Shown.Add(box.Text + ": " + text.GetValue(box));
+        var textField = box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+        Shown.Add(box.Text + ": " + textField.GetValue(box));
         box.DialogResult = Answer;
       }
     };

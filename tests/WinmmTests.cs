@@ -10,18 +10,18 @@ using GravadorDeAudio.UI;
 using Xunit;
 
 /// <summary>
-/// The microphone, line-in, preview and playback jobs, on the winmm stand-in: device 0 hears a
+/// The microphone, line-in, preview and playback, on the winmm stand-in: device 0 hears a
 /// 440 Hz tone at -6 dBFS and device 1 (the line-in) 1000 Hz, unless WINMM_INPUT_N names a file;
 /// what the output plays is appended to WINMM_OUTPUT_FILE.
 /// </summary>
-public class WinmmJobsTests : IDisposable {
+public class WinmmTests : IDisposable {
   const double Microphone = 440, LineIn = 1000;
   static readonly string[] Variables = { "WINMM_INPUT_0", "WINMM_INPUT_1", "WINMM_INPUT_0_UNPLUG_AFTER_MS", "WINMM_OUTPUT_FILE" };
   readonly string folder = Path.Combine(Ui.Home, "winmm-" + Guid.NewGuid().ToString("N").Substring(0, 8));
   /// <summary>Every message box of a test is answered and recorded, so none can block the run.</summary>
   readonly MessageBoxes boxes = new MessageBoxes();
 
-  public WinmmJobsTests() {
+  public WinmmTests() {
     Directory.CreateDirectory(folder);
     foreach (string name in Variables) Environment.SetEnvironmentVariable(name, null);
   }
